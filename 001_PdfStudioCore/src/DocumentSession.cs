@@ -431,7 +431,7 @@ public sealed class DocumentSession : IDisposable
                     // mark, and its log entry records no text at all.
                     var whole = rs.Count == 1 && rs[0].Width * rs[0].Height >= g.Width * g.Height * 0.9;
                     log.Add(new RedactionLogEntry(i + 1,
-                        whole ? RedactionKind.WholePage : CoveredText(pt, rs).Length > 0 ? RedactionKind.Text : RedactionKind.Image,
+                        whole ? RedactionKind.Page : CoveredText(pt, rs).Length > 0 ? RedactionKind.Text : RedactionKind.Area,
                         m.OverlayText, m.Author, ts, whole ? "" : CoveredText(pt, rs)));   // whole-page = nothing read
                 }
                 // Surviving text is tested against the expanded rects with a further 1 pt margin,

@@ -318,7 +318,7 @@ public static class AnnotationWriter
             .Op("cm", iw, 0, 0, ih, (w - iw) / 2, (h - ih) / 2)
             .Raw("/Im0 Do").Restore();
         var res = ExtGState(doc, a.Opacity, multiply: false);
-        res.Elements["/XObject"] = Pdf.Dict(doc, ("Im0", PdfEngine.ImageXObject(doc, img.Width, img.Height, img.Bgra, smask: true)));
+        res.Elements["/XObject"] = Pdf.Dict(doc, ("Im0", PdfEngine.ImageXObject(doc, img.Width, img.Height, img.Bgra, withAlpha: true)));
         var ap = Pdf.Form(doc, new PdfRect(0, 0, w, h), cb, resources: res,
             matrix: RotationMatrix(a.Rotation));
         var d = Base(doc, page, a, "Stamp", r);

@@ -1,6 +1,3 @@
-using PdfStudio.Core.Pdf;
-using PdfStudio.Core.Text;
-
 namespace PdfStudio.Core.Writing;
 
 /// <summary>Everything needed to write a new file.</summary>
