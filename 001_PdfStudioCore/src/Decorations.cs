@@ -90,6 +90,10 @@ public sealed class Decorations
         ? new[] { "DRAFT", "COPY", "CONFIDENTIAL", "NOT FOR DISTRIBUTION", "PRELIMINARY", "VOID" }
         : new[] { "UTKAST", "KOPIA", "KONFIDENTIELLT", "EJ FÖR SPRIDNING", "PRELIMINÄR", "MAKULERAD" };
 
+    /// <summary>Färgerna som vattenstämpeln erbjuder: röd (förval), grå, blå och grön.</summary>
+    public static readonly Rgb[] WatermarkColors =
+        [new(0.85, 0.15, 0.15), new(0.45, 0.47, 0.52), new(0.12, 0.35, 0.85), new(0.08, 0.55, 0.25)];
+
     // ── Platshållare ────────────────────────────────────────
 
     /// <summary>Ersätter {sida}/{page}, {antal}/{pages}, {datum}/{date}, {filnamn}/{filename}
