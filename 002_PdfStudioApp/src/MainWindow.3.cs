@@ -6,9 +6,7 @@ using Microsoft.Win32;
 using PdfStudio.App.Controls;
 using PdfStudio.App.Dialogs;
 using PdfStudio.Core;
-using PdfStudio.Core.Ocr;
 using PdfStudio.Core.Services;
-using PdfStudio.Core.Signing;
 
 namespace PdfStudio.App;
 

@@ -75,14 +75,14 @@ public partial class MainWindow : Window
             banner.Children.Add(never);
             banner.Children.Add(set);
             banner.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center }
-                .Tap(s => { s.Children.Add(Icons.Get("star", 18, Ui.Res("Accent"))); s.Children.Add(Ui.Text("  PdfStudio är inte standardprogram för PDF-filer.", 13.5)); }));
+                .With(s => { s.Children.Add(Icons.Get("star", 18, Ui.Res("Accent"))); s.Children.Add(Ui.Text("  PdfStudio är inte standardprogram för PDF-filer.", 13.5)); }));
             content.Children.Add(new Border { Background = Ui.Res("AccentSoft"), CornerRadius = new CornerRadius(10), Padding = new Thickness(14, 8, 8, 8), Margin = new Thickness(0, 0, 0, 24), Child = banner });
         }
 
         Image logo = new() { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/icon.png")), Width = 60, Height = 60, Margin = new Thickness(0, 0, 18, 0) };
         StackPanel header = new StackPanel() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 26) }
-            .Tap(s => s.Children.Add(logo));
-        header.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center }.Tap(s =>
+            .With(s => s.Children.Add(logo));
+        header.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center }.With(s =>
         {
             s.Children.Add(Ui.Text("Välkommen till PdfStudio", 26, FontWeights.SemiBold));
             s.Children.Add(new TextBlock { Text = "Öppna en PDF, skapa PDF från Word- och OpenDocument-filer, markera och maskera känslig information.", Foreground = Ui.Res("Muted"), FontSize = 14, TextWrapping = TextWrapping.Wrap, MaxWidth = 640, Margin = new Thickness(0, 4, 0, 0) });
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
             DockPanel row = new();
             row.Children.Add(remove);
             row.Children.Add(new ContentControl { Content = Icons.Get("filePdf", 20, Ui.Res("Danger")), Margin = new Thickness(0, 0, 12, 0) });
-            row.Children.Add(new StackPanel().Tap(s =>
+            row.Children.Add(new StackPanel().With(s =>
             {
                 s.Children.Add(Ui.Text(Path.GetFileName(file), 13.5, FontWeights.SemiBold));
                 s.Children.Add(Ui.Text(Path.GetDirectoryName(file) ?? "", 12, brush: Ui.Res("Faint")));
@@ -155,7 +155,7 @@ public partial class MainWindow : Window
             BorderBrush = Ui.Res("BorderStrong"), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(12),
             Padding = new Thickness(18), Margin = new Thickness(0, 24, 0, 0),
             Child = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center }
-                .Tap(s => { s.Children.Add(Icons.Get("open", 18, Ui.Res("Faint"))); s.Children.Add(Ui.Text("  Släpp filer här för att öppna dem", 13.5, brush: Ui.Res("Faint"))); }),
+                .With(s => { s.Children.Add(Icons.Get("open", 18, Ui.Res("Faint"))); s.Children.Add(Ui.Text("  Släpp filer här för att öppna dem", 13.5, brush: Ui.Res("Faint"))); }),
         };
         content.Children.Add(drop);
 

@@ -21,6 +21,16 @@ public sealed class PageView : Grid
     public double RenderedK { get; set; }
     public int RenderVersion { get; set; } = -1;
 
+    public PageView(PageEntry entry, PageGeometry geometry)
+    {
+        Entry = entry;
+        SetGeometry(geometry);
+        Margin = new Thickness(0, 0, 0, 14);
+        Background = Brushes.White;
+        // Layers stack in this order; the overlay (popovers, previews) stays on top.
+        foreach (var layer in new UIElement[] { Image, AnnotLayer, SelectionLayer, FieldLayer, Overlay }) Children.Add(layer);
+    }
+
     public void SetScale(double k)
     {
         K = k;

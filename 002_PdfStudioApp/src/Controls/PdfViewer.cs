@@ -66,6 +66,22 @@ public sealed class PdfViewer : ScrollViewer
     public static System.Windows.Media.Imaging.BitmapSource SignatureBitmap(SignatureImage img) =>
         SignatureBitmaps.GetValue(img, i => Ui.ToBitmap(i.Bgra, i.Width, i.Height, 96));
 
+    public PdfViewer()
+    {
+        _stack.Margin = new Thickness(24, 20, 24, 20);
+        _stack.HorizontalAlignment = HorizontalAlignment.Center;
+        Content = _stack;
+        HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
+        VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+        Background = Ui.Res("CanvasBg");
+        Focusable = true;
+        Services.Loc.SetNoTranslate(this, true);
+        PreviewMouseWheel += OnWheel;
+        ScrollChanged += OnViewerScrollChanged;
+        SizeChanged += OnViewerSizeChanged;
+        PreviewMouseDown += OnViewerMouseDown;
+    }
+
     public void SetSession(DocumentSession? s)
     {
         // Unsubscribe first so a closed session no longer drives this viewer.
