@@ -184,7 +184,7 @@ public partial class App : System.Windows.Application
             [
                 new PdfStudio.App.Dialogs.DialogButton<bool>("Rapportera problem…", true),
                 new PdfStudio.App.Dialogs.DialogButton<bool>("Fortsätt", false, "primary"),
-            ], width: 480, iconKind: "bug");
+            ], width: 480, icon: "bug");
             if (reportProblem) MainWin?.ShowReportProblem();
         }
         catch { /* never let the error dialog itself throw */ }

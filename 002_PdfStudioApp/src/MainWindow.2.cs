@@ -104,7 +104,7 @@ public partial class MainWindow : Window
 		panel.Children.Add(add);
 		// Both the Combine button's enable check and this check require at least one file.
 		// Cancelling, or ending up with an empty list, leaves without opening any session.
-		if (!Dialog.Show<bool>(this, "Kombinera filer", panel, [new("Avbryt", false, "Btn"), new("Kombinera", true, "primary", () => editor.Files.Count > 0)], width: 620, tag: "combine") || editor.Files.Count == 0) return;
+		if (!Dialog.Show<bool>(this, "Kombinera filer", panel, [new("Avbryt", false, "Btn"), new("Kombinera", true, "primary", () => editor.Files.Count > 0)], width: 620, icon: "combine") || editor.Files.Count == 0) return;
 
 		DocumentSession? target = null;
 		using (var busy = _feedback.Busy("Kombinerar…"))
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
 		var panel = new StackPanel();
 		panel.Children.Add(new TextBlock { Text = "Varje fil sparas som en egen PDF.", Foreground = Ui.Res("Muted"), Margin = new System.Windows.Thickness(0, 0, 0, 10) });
 		panel.Children.Add(editor.View); panel.Children.Add(add); panel.Children.Add(outRow);
-		if (!Dialog.Show<bool>(this, "Konvertera flera filer till PDF", panel, [new("Avbryt", false, "Btn"), new("Konvertera", true, "primary", () => editor.Files.Count > 0)], width: 640, tag: "batch")) return;
+		if (!Dialog.Show<bool>(this, "Konvertera flera filer till PDF", panel, [new("Avbryt", false, "Btn"), new("Konvertera", true, "primary", () => editor.Files.Count > 0)], width: 640, icon: "batch")) return;
 
 		int done = 0; string? lastOut = null; var errors = new List<string>();
 		using (var busy = _feedback.Busy("Konverterar…"))
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
 			Grid.SetRow(key, i); Grid.SetRow(value, i); Grid.SetColumn(value, 1);
 			grid.Children.Add(key); grid.Children.Add(value);
 		}
-		Dialog.Show<bool>(this, "Dokumentegenskaper", grid, [new("Stäng", true, "primary")], width: 560, tag: "info");
+		Dialog.Show<bool>(this, "Dokumentegenskaper", grid, [new("Stäng", true, "primary")], width: 560, icon: "info");
 
 		// Converts PDF points (1/72 inch) to whole millimetres. For example, 595 pt / 72 × 25.4 ≈
 		// 209.9, which rounds to 210.
@@ -266,7 +266,7 @@ public partial class MainWindow : Window
 			Grid.SetRow(key, i); Grid.SetRow(text, i); Grid.SetColumn(text, 1);
 			grid.Children.Add(key); grid.Children.Add(text);
 		}
-		Dialog.Show<bool>(this, "Kortkommandon", grid, [new("Stäng", true, "primary")], width: 480, tag: "info");
+		Dialog.Show<bool>(this, "Kortkommandon", grid, [new("Stäng", true, "primary")], width: 480, icon: "info");
 	}
 
 	private void ShowAbout()

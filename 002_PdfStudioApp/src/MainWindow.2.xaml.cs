@@ -61,7 +61,7 @@ public partial class MainWindow : Window
             new[] { new DialogButton<string>("Avbryt", "cancel"),
                     new DialogButton<string>("Öppna loggmappen", "logs"),
                     new DialogButton<string>("Kopiera rapporten", "copy", "primary") },
-            cancel: "cancel", width: 560, icon: "bug");
+            cancelValue: "cancel", width: 560, icon: "bug");
         if (choice == "logs")
         {
             // The folder is created first so opening it works even before any log has been
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
             new[] { new DialogButton<string>("Hoppa över versionen", "skip"),
                     new DialogButton<string>("Senare", "later"),
                     new DialogButton<string>("Uppdatera nu", "install", "primary") },
-            cancel: "later", width: 500, icon: "update");
+            cancelValue: "later", width: 500, icon: "update");
         if (choice == "skip") { Settings.SkippedVersion = info.Version; Settings.Save(); return; }
         // Fire and forget. InstallUpdateAsync reports its own failures in dialogs.
         if (choice == "install") _ = InstallUpdateAsync(info);
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
             { Orientation = Orientation.Horizontal, Margin = new Thickness(28, 14, 0, 0) };
         infoBar.Children.Add(Get("info", 16, Ui.Res("Muted")));
         infoBar.Children.Add(Ui.Text("  Dra sidorna för att ändra ordning. Markera flera med Ctrl eller Skift. Släpp filer här för att infoga dem.",
-            12.5, color: Ui.Res("Muted")));
+            12.5, foreground: Ui.Res("Muted")));
         DockPanel.SetDock(infoBar, Dock.Top);
         org.Children.Add(infoBar);
         org.Children.Add(_organizer);

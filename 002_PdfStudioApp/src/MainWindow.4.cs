@@ -27,12 +27,12 @@ public partial class MainWindow : Window
         // version, for example 1.4.2.
         if (S is null)
         {
-            StatusLeft.Children.Add(Ui.Text("PdfStudio " + typeof(MainWindow).Assembly.GetName().Version?.ToString(3), 12, brush: Ui.Res("Muted")));
+            StatusLeft.Children.Add(Ui.Text("PdfStudio " + typeof(MainWindow).Assembly.GetName().Version?.ToString(3), 12, foreground: Ui.Res("Muted")));
             return;
         }
         // A saved file shows its full path. A document with a suggested path but no file yet is
         // marked as not yet saved, and anything else shows just its name.
-        StatusLeft.Children.Add(Ui.Text(S.FilePath ?? (S.SuggestedPath is not null ? S.Name + " – inte sparad ännu" : S.Name), 12, brush: Ui.Res("Muted")));
+        StatusLeft.Children.Add(Ui.Text(S.FilePath ?? (S.SuggestedPath is not null ? S.Name + " – inte sparad ännu" : S.Name), 12, foreground: Ui.Res("Muted")));
         if (S.ReadOnly)
             StatusLeft.Children.Add(Chip("Skyddat dokument – endast läsning", "WarnSoft", "Warn"));
         if (S.Protection is not null)
@@ -42,7 +42,7 @@ public partial class MainWindow : Window
 
         // The page is zero-based in the viewer, so one is added for display. Zoom is a factor, so
         // 1.25 is shown as 125 %.
-        StatusRight.Children.Add(Ui.Text($"Sida {_viewer.CurrentPage + 1} av {S.Pages.Count}     {Math.Round(_viewer.Zoom * 100)} %", 12, brush: Ui.Res("Muted")));
+        StatusRight.Children.Add(Ui.Text($"Sida {_viewer.CurrentPage + 1} av {S.Pages.Count}     {Math.Round(_viewer.Zoom * 100)} %", 12, foreground: Ui.Res("Muted")));
     }
 
     /// <summary>
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
             row.Children.Add(new StackPanel().With(s =>
             {
                 s.Children.Add(Ui.Text(Path.GetFileName(file), 13.5, FontWeights.SemiBold));
-                s.Children.Add(Ui.Text(Path.GetDirectoryName(file) ?? "", 12, brush: Ui.Res("Faint")));
+                s.Children.Add(Ui.Text(Path.GetDirectoryName(file) ?? "", 12, foreground: Ui.Res("Faint")));
             }));
             Border item = new() { Padding = new Thickness(16, 8, 8, 8), BorderBrush = Ui.Res("Border"), BorderThickness = new Thickness(0, 0, 0, 1), Background = Brushes.Transparent, Child = row, Cursor = Cursors.Hand };
             item.MouseEnter += delegate { item.Background = Ui.Res("Hover"); };
@@ -155,7 +155,7 @@ public partial class MainWindow : Window
             BorderBrush = Ui.Res("BorderStrong"), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(12),
             Padding = new Thickness(18), Margin = new Thickness(0, 24, 0, 0),
             Child = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center }
-                .With(s => { s.Children.Add(Icons.Get("open", 18, Ui.Res("Faint"))); s.Children.Add(Ui.Text("  Släpp filer här för att öppna dem", 13.5, brush: Ui.Res("Faint"))); }),
+                .With(s => { s.Children.Add(Icons.Get("open", 18, Ui.Res("Faint"))); s.Children.Add(Ui.Text("  Släpp filer här för att öppna dem", 13.5, foreground: Ui.Res("Faint"))); }),
         };
         content.Children.Add(drop);
 
@@ -200,6 +200,6 @@ public partial class MainWindow : Window
     private void MakeDefault()
     {
         DefaultApp.OpenSettings();
-        _feedback.Toast("Välj PdfStudio för .pdf i fönstret som öppnades.", ToastKind.Info, duration: 8);
+        _feedback.Toast("Välj PdfStudio för .pdf i fönstret som öppnades.", ToastKind.Info, seconds: 8);
     }
 }

@@ -68,7 +68,7 @@ public partial class MainWindow
             {
                 new DialogButton<bool>("Avbryt", false),
                 new DialogButton<bool>("Komprimera…", true, "primary"),
-            }, help: "compress");
+            }, icon: "compress");
             if (!r) return null;
             options = chosen;
         }
@@ -162,7 +162,7 @@ public partial class MainWindow
         {
             new DialogButton<bool>("Avbryt", false),
             new DialogButton<bool>("Exportera…", true, "primary"),
-        }, help: "export");
+        }, icon: "export");
         if (!ok) return;
 
         var bytes = await CurrentBytesAsync(s, "Förbereder…");
@@ -365,7 +365,7 @@ public partial class MainWindow
                 new DialogButton<string>("Avbryt", "cancel"),
                 new DialogButton<string>("Skicka som den är", "asis"),
                 new DialogButton<string>("Komprimera och skicka", "compress", "primary"),
-            }, "cancel", 500, help: "mail");
+            }, "cancel", 500, icon: "mail");
             if (choice == "cancel") return;
             if (choice == "compress")
             {

@@ -27,14 +27,14 @@ public partial class MainWindow
         foreach (var p in Decorations.WatermarkPresets) patterns.Items.Add(p);
         var slider = new Slider { Minimum = 5, Maximum = 60, Value = previewDoc.WatermarkOpacity * 100, Width = 220 };
         var colors = new StackPanel { Orientation = Orientation.Horizontal };
-        // Marks the swatch whose hex matches the current colour; comparing through ColorEntry.Hex
+        // Marks the swatch whose hex matches the current colour; comparing through Rgb.ToHex
         // lets differently written but equal colours still match.
-        void Checks() { for (var i = 0; i < colors.Children.Count; i++) ((Border)colors.Children[i]).BorderBrush = Ui.Res(ColorEntry.Hex(previewDoc.WatermarkColor) == ColorEntry.Hex(Decorations.WatermarkColors[i]) ? "Label" : "Transparent"); }
+        void Checks() { for (var i = 0; i < colors.Children.Count; i++) ((Border)colors.Children[i]).BorderBrush = Ui.Res(previewDoc.WatermarkColor.ToHex() == Decorations.WatermarkColors[i].ToHex() ? "Label" : "Transparent"); }
         void Swatches()
         {
             foreach (var hex in Decorations.WatermarkColors)
             {
-                var check = new Border { Width = 24, Height = 24, Margin = new Thickness(0, 0, 8, 0), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(3), Background = StampDialogs.Brush(hex), Cursor = System.Windows.Input.Cursors.Hand };
+                var check = new Border { Width = 24, Height = 24, Margin = new Thickness(0, 0, 8, 0), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(3), Background = Ui.Brush(hex), Cursor = System.Windows.Input.Cursors.Hand };
                 // Each handler captures its own hex value for the colour it sets.
                 var color = hex;
                 check.MouseLeftButtonUp += (_, _) => { previewDoc.WatermarkColor = color; Checks(); };

@@ -46,7 +46,7 @@ public partial class MainWindow
             panel.Children.Add(new Border { Background = Ui.Res("Subtle"), BorderBrush = Ui.Res("Border"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(12, 6, 12, 6), Child = new StackPanel { Children = { meta, js, bm } } });
             panel.Children.Add(remember);
             if (!Dialog.Show(this, "Verkställ maskering", panel,
-                    [new DialogButton<bool>("Avbryt", false), new DialogButton<bool>("Verkställ maskering", true, "danger")], cancelValue: false, width: 520, iconKey: "shield")) return false;
+                    [new DialogButton<bool>("Avbryt", false), new DialogButton<bool>("Verkställ maskering", true, "danger")], cancelValue: false, width: 520, icon: "shield")) return false;
             Settings.SanitizeOnRedact = meta.IsChecked == true;
             Settings.RedactRemoveJavaScript = js.IsChecked == true;
             Settings.RedactRemoveBookmarks = bm.IsChecked == true;
@@ -190,7 +190,7 @@ public partial class MainWindow
             if (pw1.Password.Length > 0 && pw1.Password.Length < 4) { error.Text = "Använd minst 4 tecken."; return false; }
             return true;
         }));
-        var result = Dialog.Show(this, "Lösenordsskydd", panel, buttons, cancelValue: "cancel", width: 500, iconKey: "shield");
+        var result = Dialog.Show(this, "Lösenordsskydd", panel, buttons, cancelValue: "cancel", width: 500, icon: "shield");
         // Any result other than cancel or remove is "ok", and by then the validator above has
         // accepted the input.
         if (result == "cancel") return;

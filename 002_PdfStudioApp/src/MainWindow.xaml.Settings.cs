@@ -60,7 +60,7 @@ public partial class MainWindow
         agent = new CheckBox { Content = "Starta PdfStudio i bakgrunden vid inloggning så att utskrifter tas emot", IsChecked = s.PrinterAgent };
         // Autostart is changed as soon as the box is clicked, not on Spara, so cancelling the
         // dialog does not undo it.
-        agent.Click += (_, _) => App.SetAgentAutostart(agent.IsChecked == true);
+        agent.Click += (_, _) => App.Current.SetPrinterAgent(agent.IsChecked == true);
         // Fills printerStatus and printerButtons, so it must run after both are created.
         RefreshPrinter();
 

@@ -621,7 +621,7 @@ public sealed class PdfViewer : ScrollViewer
                     };
                     ctl = tb;
                     break;
-                case FieldKind.Check:
+                case FieldKind.CheckBox:
                 case FieldKind.Radio:
                     // Designer checkboxes ship with a tiny appearance stream (a ✕) whose
                     // shape rarely fills the field: always draw our own bold, centred tick

@@ -19,7 +19,7 @@ public static class Dialog
     internal static Action<Window>? Shown;
 
     public static T? Show<T>(Window? owner, string title, object body,
-        IReadOnlyList<DialogButton<T>> buttons, T cancelValue, double width = 480,
+        IReadOnlyList<DialogButton<T>> buttons, T cancelValue = default!, double width = 480,
         string? icon = null)
     {
         // Builds and shows the modal, blocking until it closes, and returns the clicked button's

@@ -279,7 +279,7 @@ public static class SignatureDialog
                 error.Visibility = Visibility.Visible;
                 return false;
             }),
-        }, width: 600, onKey: "signature");
+        }, width: 600, icon: "signature");
 
         // save reflects the checkbox even when the dialog is cancelled. On cancel, the return
         // value is null.

@@ -47,15 +47,15 @@ public sealed class CommentsPanel : ScrollViewer
     {
         AnnotType.Highlight => "highlight",
         AnnotType.Underline => "underline",
-        AnnotType.Strikeout => "strikeout",
+        AnnotType.StrikeOut => "strikeout",
         AnnotType.FreeText => "text",
         AnnotType.Ink => "pen",
-        AnnotType.Square => "rect",
+        AnnotType.Rect => "rect",
         AnnotType.Redact => "redact",
-        AnnotType.Star => "star",
+        AnnotType.Stamp => "star",
         AnnotType.Signature => "signature",
-        AnnotType.Arrow => "arrow",
-        AnnotType.Circle => "ellipse",
+        AnnotType.Line => "arrow",
+        AnnotType.Ellipse => "ellipse",
         _ => "note",
     };
 
