@@ -66,32 +66,28 @@ public partial class MainWindow : Window
 		if (targets.Count == 0) targets = [s.Pages[index]];
 		bool ro = s.ReadOnly;
 		var menu = new ContextMenu();
-		Add("Rotera vänster", () => RotateSelectionDialog(-90), !ro);
-		Add("Rotera höger", () => RotateSelectionDialog(90), !ro);
+		Add("Rotera vänster", () => RotatePages(targets, -90), !ro);
+		Add("Rotera höger", () => RotatePages(targets, 90), !ro);
 		menu.Items.Add(new Separator());
-		Add("Infoga sidor från fil…", () => RunModelOp(() => s.InsertFile(PickFile("Välj en PDF att infoga", ConvertibleFilter), index)), !ro);
-		Add("Infoga tom sida", () => RunModelOp(() => s.InsertBlank(index)), !ro);
-		Add("Extrahera…", () => { _ = ExtractSelectionAsync(); }, true);
+		Add("Infoga sidor från fil…", () => _ = InsertFilesDialogAsync(index), !ro);
+		Add("Infoga tom sida", () => InsertBlankPage(index), !ro);
+		Add("Extrahera…", () => { _ = ExtractPagesAsync(targets); }, true);
 		menu.Items.Add(new Separator());
-		Add("Ta bort", () => RunModelOp(() =>
-		{
-			var keep = s.Pages.Where(p => !targets.Contains(p)).ToList();
-			// Deleting every page is refused before anything changes. Because the exception is
-			// thrown inside RunModelOp, the pages, annotations and outline are left as they were.
-			if (keep.Count == 0) throw new InvalidOperationException("Dokumentet måste innehålla minst en sida.");
-			// The list is cleared and refilled rather than replaced, so the same Pages instance is
-			// kept.
-			s.Pages.Clear(); s.Pages.AddRange(keep);
-			// Annotations are matched to removed pages by reference. Annotations on pages that are
-			// kept are left alone.
-			s.Annots.RemoveAll(a => targets.Any(t => a.PageRef == t));
-			// The outline is pruned only after Pages holds the remaining pages, so pruning sees
-			// the new page set.
-			if (s.Outline is not null) s.Outline = PruneOutline(s.Outline, s);
-		}), !ro);
+		// Deleting every page is refused by DeletePages, which also drops the pages' annotations.
+		Add("Ta bort", () => DeletePages(targets), !ro);
 		menu.IsOpen = true;
 		void Add(string t, Action a, bool e) { var mi = new MenuItem { Header = t, Icon = Ui.Icon(MenuGlyph(t)) }; mi.Click += (_, _) => a(); mi.IsEnabled = e; menu.Items.Add(mi); }
 	}
+
+	private static string MenuGlyph(string label) => label switch
+	{
+		"Rotera vänster" => "rotateLeft",
+		"Rotera höger" => "rotateRight",
+		"Infoga sidor från fil…" => "insert",
+		"Infoga tom sida" => "blankPage",
+		"Extrahera…" => "extract",
+		_ => "trash",
+	};
 
 	private async Task CombineDialogAsync()
 	{

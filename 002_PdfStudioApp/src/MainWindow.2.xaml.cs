@@ -425,7 +425,7 @@ public partial class MainWindow : Window
         // read S again when they run.
         var s = S;
         FileTools.Children.Add(Ui.Tool("open", "Öppna", "Öppna PDF eller dokument (Ctrl+O)", () => _ = OpenDialogAsync(), true));
-        FileTools.Children.Add(Ui.Tool("save", "Spara", "Spara (Ctrl+S)", () => _ = SaveAsync(), s is not null));
+        FileTools.Children.Add(Ui.Tool("save", "Spara", "Spara (Ctrl+S)", () => _ = SaveAsync(false), s is not null));
         FileTools.Children.Add(Ui.Tool("print", null, "Skriv ut (Ctrl+P)", () => _ = PrintAsync(), s is not null));
         FileTools.Children.Add(Ui.Tool("mail", null, "Skicka med e-post", () => _ = EmailAsync(), s is not null));
         FileTools.Children.Add(Ui.Separator());

@@ -22,30 +22,30 @@ public partial class MainWindow : Window
             item.Click += (_, _) => run();
             menu.Items.Add(item);
         }
-        Item("Skapa PDF…", () => Workspace.CreateFromImages(Settings), true);
-        Item("Kombinera filer…", () => Workspace.Combine(Settings), true);
-        Item("Konvertera flera filer…", () => Workspace.BatchConvert(Settings), true);
-        Item("Skanna…", () => _ = Workspace.Scan(Settings), true);
+        Item("Skapa PDF…", () => _ = CreatePdfDialogAsync(), true);
+        Item("Kombinera filer…", () => _ = CombineDialogAsync(), true);
+        Item("Konvertera flera filer…", () => _ = BatchDialogAsync(), true);
+        Item("Skanna…", () => _ = ScanAsync(), true);
         menu.Items.Add(new System.Windows.Controls.Separator());
         // Items that need a document are disabled when none is active. Items that change the file
         // are also disabled for read-only documents.
-        Item("Spara som…", () => _ = SaveAsCopyAsync(), s != null, "Ctrl+Skift+S");
-        Item("Komprimera (gör filen mindre)…", () => _ = CompressAsync(), s != null && !s.ReadOnly);
-        Item("Exportera till Word, bild eller text…", () => _ = ExportDialog(), s != null);
-        Item("Känn igen text (OCR)", () => _ = RunOcr(), s != null && !s.ReadOnly);
+        Item("Spara som…", () => _ = SaveAsync(true), s != null, "Ctrl+Skift+S");
+        Item("Komprimera (gör filen mindre)…", () => _ = CompressDialogAsync(), s != null && !s.ReadOnly);
+        Item("Exportera till Word, bild eller text…", () => _ = ExportDialogAsync(), s != null);
+        Item("Känn igen text (OCR)", () => _ = RunOcrAsync(), s != null && !s.ReadOnly);
         Item("Lösenordsskydd…", ShowProtectionDialog, s != null && !s.ReadOnly);
         Item("Sidnummer och sidhuvud…", ShowHeaderFooterDialog, s != null && !s.ReadOnly);
         Item("Vattenstämpel…", ShowWatermarkDialog, s != null && !s.ReadOnly);
-        Item("Skicka med e-post…", () => EmailDialog.Open(this, Settings, s!), s != null);
+        Item("Skicka med e-post…", () => _ = EmailAsync(), s != null);
         Item("Dokumentegenskaper", ShowProperties, s != null);
         // This item needs a saved file path, not just an open document.
-        Item("Visa i mapp", () => ExplorerService.Show(s!.FilePath!), s?.FilePath != null);
-        Item("Stäng dokument", () => Workspace.CloseActiveQuestion(Settings), s != null, "Ctrl+W");
+        Item("Visa i mapp", () => ShowInFolder(s!.FilePath!), s?.FilePath != null);
+        Item("Stäng dokument", () => _ = CloseSessionAsync(s!), s != null, "Ctrl+W");
         menu.Items.Add(new System.Windows.Controls.Separator());
         Item("Inställningar…", ShowSettings);
         Item("Kortkommandon", ShowShortcuts);
         Item("Rapportera ett problem…", ShowReportProblem);
-        Item("Sök efter uppdateringar…", () => _ = CheckForUpdates(manual: true));
+        Item("Sök efter uppdateringar…", () => _ = CheckForUpdatesAsync());
         Item("Om PdfStudio", ShowAbout);
         menu.IsOpen = true;
     }
@@ -131,15 +131,7 @@ public partial class MainWindow : Window
                 var stampBtn = Ui.Toggle("star", "Stämpel", "Stämpla dokumentet (Godkänd, Mottagen, Utkast …)", tool == Tool.Stamp, () => { }, !read);
                 // The toggle's own action is a no-op, and the real work is hooked on Click so the
                 // stamp picker opens even when Stamp is already the active tool.
-                stampBtn.Click += (_, _) =>
-                {
-                    if (_viewer.Model is not { } m) return;
-                    // The stamp is dropped at the centre of the first page, in points, so a
-                    // 612×792 pt page gives (306, 396). An empty document passes null and leaves
-                    // placement to the viewer.
-                    Point? p = m.PageModels.Count > 0 ? new Point(m.PageModels[0].WidthPt / 2, m.PageModels[0].HeightPt / 2) : null;
-                    _viewer.DropStampWithPicker(p);
-                };
+                stampBtn.Click += (_, _) => ShowStampMenu(stampBtn);
                 SubBarLeft.Children.Add(stampBtn);
                 SubBarLeft.Children.Add(SignButton(tool, read));
                 AddToolOptions(tool);
@@ -159,7 +151,7 @@ public partial class MainWindow : Window
                 SubBarLeft.Children.Add(Ui.Tool("eraser", "Rensa markeringar", "Ta bort alla maskeringsmarkeringar", ClearRedactionMarks, count > 0));
                 // The count is shown in the label only when there is something to apply. The
                 // button stays disabled with no marks or in a read-only document.
-                var apply = Ui.Tool("shield", count > 0 ? $"Verkställ maskering ({count})" : "Verkställ maskering", "Ta bort innehållet under markeringarna permanent", ApplyRedactions, count > 0 && !read);
+                var apply = Ui.Tool("shield", count > 0 ? $"Verkställ maskering ({count})" : "Verkställ maskering", "Ta bort innehållet under markeringarna permanent", () => _ = ApplyRedactionsAsync(), count > 0 && !read);
                 // The danger colour is only used when the button is enabled.
                 if (count > 0 && !read) { apply.Background = Ui.Res("Danger"); apply.Foreground = System.Windows.Media.Brushes.White; }
                 apply.Margin = new Thickness(6, 0, 0, 0);
@@ -167,14 +159,14 @@ public partial class MainWindow : Window
                 break;
             case Mode.Pages:
                 var target = TargetPages();
-                SubBarLeft.Children.Add(Ui.Tool("rotateLeft", "Rotera vänster", "Rotera markerade sidor åt vänster", () => RotatePages(-90), !read));
-                SubBarLeft.Children.Add(Ui.Tool("rotateRight", "Rotera höger", "Rotera markerade sidor åt höger", () => RotatePages(90), !read));
-                SubBarLeft.Children.Add(Ui.Tool("trash", "Ta bort", "Ta bort markerade sidor (Delete)", DeletePages, !read && s.SelectedPages.Count > 0));
+                SubBarLeft.Children.Add(Ui.Tool("rotateLeft", "Rotera vänster", "Rotera markerade sidor åt vänster", () => RotatePages(target, -90), !read));
+                SubBarLeft.Children.Add(Ui.Tool("rotateRight", "Rotera höger", "Rotera markerade sidor åt höger", () => RotatePages(target, 90), !read));
+                SubBarLeft.Children.Add(Ui.Tool("trash", "Ta bort", "Ta bort markerade sidor (Delete)", () => DeletePages(target), !read && s.SelectedPages.Count > 0));
                 SubBarLeft.Children.Add(Ui.Separator());
-                SubBarLeft.Children.Add(Ui.Tool("insert", "Infoga sidor", "Infoga sidor från en fil", InsertPages, !read));
-                SubBarLeft.Children.Add(Ui.Tool("blankPage", null, "Infoga tom sida", InsertBlankPage, !read));
-                SubBarLeft.Children.Add(Ui.Tool("extract", "Extrahera", "Spara markerade sidor som ny PDF", ExtractPages, target.Count > 0));
-                SubBarLeft.Children.Add(Ui.Tool("split", "Dela upp", "Dela upp dokumentet i flera filer", SplitDocument, true));
+                SubBarLeft.Children.Add(Ui.Tool("insert", "Infoga sidor", "Infoga sidor från en fil", () => _ = InsertFilesDialogAsync(InsertIndex()), !read));
+                SubBarLeft.Children.Add(Ui.Tool("blankPage", null, "Infoga tom sida", () => InsertBlankPage(InsertIndex()), !read));
+                SubBarLeft.Children.Add(Ui.Tool("extract", "Extrahera", "Spara markerade sidor som ny PDF", () => _ = ExtractPagesAsync(target), target.Count > 0));
+                SubBarLeft.Children.Add(Ui.Tool("split", "Dela upp", "Dela upp dokumentet i flera filer", () => _ = SplitAsync(), true));
                 SubBarLeft.Children.Add(Ui.Separator());
                 SubBarLeft.Children.Add(Ui.Tool("text", "Sidnummer", "Sidnummer, sidhuvud och sidfot", ShowHeaderFooterDialog, !read));
                 SubBarLeft.Children.Add(Ui.Tool("filePdf", "Vattenstämpel", "Lägg en vattenstämpel på alla sidor", ShowWatermarkDialog, !read));
@@ -206,7 +198,7 @@ public partial class MainWindow : Window
         viewBtn.Click += (_, _) => ShowViewMenu(viewBtn);
         right.Add(viewBtn);
         right.Add(Ui.Separator());
-        right.Add(Ui.Tool("left", null, "Föregående sida", () => _viewer.GoToPage(_viewer.CurrentPage - 1), true));
+        right.Add(Ui.Tool("left", null, "Föregående sida", () => _viewer.ScrollToPage(_viewer.CurrentPage - 1), true));
         _pageBox = new System.Windows.Controls.TextBox
         {
             Width = 46,
@@ -220,22 +212,22 @@ public partial class MainWindow : Window
             if (e.Key != Key.Enter) return;
             // Typed page numbers are 1-based and the viewer is 0-based, so "3" goes to index 2.
             // Text that isn't a number is ignored but still marks Enter as handled.
-            if (int.TryParse(_pageBox.Text, out var page)) _viewer.GoToPage(page - 1);
+            if (int.TryParse(_pageBox.Text, out var page)) _viewer.ScrollToPage(page - 1);
             e.Handled = true;
         };
         // The whole number is selected on focus, so typing replaces it instead of appending to it.
         _pageBox.GotKeyboardFocus += (_, _) => _pageBox.SelectAll();
         right.Add(_pageBox);
         right.Add(Ui.Text($"  av {s.Pages.Count}", 13, null, Ui.Res("Muted")));
-        right.Add(Ui.Tool("right", null, "Nästa sida", () => _viewer.GoToPage(_viewer.CurrentPage + 1), true));
+        right.Add(Ui.Tool("right", null, "Nästa sida", () => _viewer.ScrollToPage(_viewer.CurrentPage + 1), true));
         right.Add(Ui.Separator());
-        right.Add(Ui.Tool("minus", null, "Zooma ut (Ctrl −)", () => _viewer.ZoomOut(), true));
+        right.Add(Ui.Tool("minus", null, "Zooma ut (Ctrl −)", () => _viewer.ZoomStep(false), true));
         var zoomBtn = new System.Windows.Controls.Button { Style = Ui.Style("Btn"), Height = 28, MinWidth = 60, Padding = new Thickness(6, 0, 6, 0) };
         _zoomText = new System.Windows.Controls.TextBlock { Text = $"{Math.Round(_viewer.Zoom * 100)} %" };
         zoomBtn.Content = _zoomText;
         zoomBtn.Click += (_, _) => ShowZoomMenu(zoomBtn);
         right.Add(zoomBtn);
-        right.Add(Ui.Tool("plus", null, "Zooma in (Ctrl +)", () => _viewer.ZoomIn(), true));
+        right.Add(Ui.Tool("plus", null, "Zooma in (Ctrl +)", () => _viewer.ZoomStep(true), true));
         right.Add(Ui.Toggle("fitWidth", null, "Anpassa till bredd (Ctrl+0)", _viewer.ZoomMode == ZoomMode.FitWidth, () => _viewer.SetZoomMode(ZoomMode.FitWidth), true));
         right.Add(Ui.Toggle("fitPage", null, "Anpassa till sida", _viewer.ZoomMode == ZoomMode.FitPage, () => _viewer.SetZoomMode(ZoomMode.FitPage), true));
     }

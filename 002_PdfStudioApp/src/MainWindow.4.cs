@@ -63,7 +63,7 @@ public partial class MainWindow : Window
 
         // The banner is shown only when the default-app state is Available and the user has not
         // opted out, so both conditions are needed.
-        if (_defaultState == DefaultAppState.Available && Settings.ShowDefaultAppBanner)
+        if (_defaultState == DefaultAppState.NotDefault && Settings.ShowDefaultAppBanner)
         {
             DockPanel banner = new();
             // Hiding the banner is saved at once and the home screen is rebuilt, since the banner
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
                 // A missing file is dropped from the list and the screen is rebuilt, so a dead
                 // entry shows its warning only once instead of every time it is clicked.
                 if (!File.Exists(file)) { _feedback.Toast("Filen finns inte längre.", ToastKind.Warning); Settings.RecentFiles.Remove(file); Settings.Save(); BuildHome(); return; }
-                _ = OpenPathsAsync(file);
+                _ = OpenPathsAsync([file]);
             };
             recent.Children.Add(item);
         }

@@ -123,7 +123,7 @@ public partial class MainWindow
     private async Task ExportDialogAsync()
     {
         var s = S; if (s == null) return;
-        var canWord = Converter.CanExportWord(allowDownload: true);
+        var canWord = Converter.CanExportWord(refresh: true);
         // The default choice falls back to PNG when no Word converter is available, so the checked
         // radio button is never a disabled one.
         var kind = canWord ? "docx" : "png";
@@ -263,7 +263,7 @@ public partial class MainWindow
                 // 0.536 gives roughly 5324×7527.
                 var scale = Math.Sqrt(40_000_000d / ((double)w * h));
                 if (scale < 1) { w = (int)(w * scale); h = (int)(h * scale); }
-                var bgra = doc.Render(i, w, h, 0, annotations: true, comments: true);
+                var bgra = doc.Render(i, w, h, 0, annotations: true);
                 var data = jpg ? WpfImageCodec.EncodeJpegFile(w, h, bgra, dpi) : WpfImageCodec.EncodePng(w, h, bgra, dpi);
                 // A one-page document keeps the plain base name with no page suffix.
                 var name = n == 1 ? baseName : $"{baseName} – sida {(i + 1).ToString().PadLeft(digits, '0')}";
@@ -330,7 +330,7 @@ public partial class MainWindow
         AddSession(s);
 
         // OCR runs after AddSession, since it works on the now-active session.
-        var words = await RunOcrAsync(everyPage: true, silent: true);
+        var words = await RunOcrAsync(onlyPagesWithoutText: false, quiet: true);
         _feedback.Toast(words > 0
             ? $"Skanningen är klar och texten är sökbar ({words} ord). Glöm inte att spara."
             : "Skanningen är klar. Glöm inte att spara.", ToastKind.Success, null, 8);
@@ -373,7 +373,7 @@ public partial class MainWindow
                 {
                     // Compression works on bytes without protection, and protection is re-applied
                     // to the smaller result, as in CompressDialogAsync.
-                    var plain = await Task.Run(() => s.BuildBytes(rotate: true));
+                    var plain = await Task.Run(() => s.BuildBytes());
                     var small = await Task.Run(() => Compressor.Compress(plain, CompressOptions.Small, WpfImageCodec.Instance));
                     toSend = s.Protection != null ? PdfEngine.Protect(small.Bytes, s.Protection) : small.Bytes;
                 }

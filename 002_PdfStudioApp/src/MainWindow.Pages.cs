@@ -99,12 +99,12 @@ public partial class MainWindow
             Text = "Koder: {sida}, {antal}, {datum}, {filnamn}. Texten läggs på varje sida när dokumentet sparas.",
             TextWrapping = TextWrapping.Wrap, Foreground = Ui.Res("Muted"), Margin = new Thickness(0, 0, 0, 10),
         });
-        panel.Children.Add(Wrapped(Lbl("Vänster"), Lbl("Mitten"), Lbl("Höger")));
+        panel.Children.Add(Row(Lbl("Vänster"), Lbl("Mitten"), Lbl("Höger")));
         panel.Children.Add(new TextBlock { Text = "SIDHUVUD", Style = Ui.Style("SectionLabel"), Margin = new Thickness(0, 2, 0, 4) });
-        panel.Children.Add(Wrapped(hl, hc, hr));
+        panel.Children.Add(Row(hl, hc, hr));
         panel.Children.Add(new TextBlock { Text = "SIDFOT", Style = Ui.Style("SectionLabel"), Margin = new Thickness(0, 6, 0, 4) });
-        panel.Children.Add(Wrapped(fl, fc, fr));
-        panel.Children.Add(Wrapped(new TextBlock { Text = "Textstorlek (pt) ", VerticalAlignment = VerticalAlignment.Center },
+        panel.Children.Add(Row(fl, fc, fr));
+        panel.Children.Add(Row(new TextBlock { Text = "Textstorlek (pt) ", VerticalAlignment = VerticalAlignment.Center },
             size, new TextBlock { Text = "    Första sidnummer ", VerticalAlignment = VerticalAlignment.Center }, startNum));
         panel.Children.Add(skip);
         var action = Dialog.Show(this, "Sidnummer, sidhuvud och sidfot", panel,
@@ -236,7 +236,7 @@ public partial class MainWindow
     {
         if (S is not { } doc || pages.Count == 0) return;
         var ids = pages.Select(p => p.Id).ToHashSet();
-        doc.Commit(ChangeKind.General, () =>
+        doc.Commit(ChangeKind.Pages, () =>
         {
             foreach (var p in doc.Pages.Where(p => ids.Contains(p.Id)))
                 p.Rotation = ((p.Rotation + delta) % 360 + 360) % 360;
@@ -250,7 +250,7 @@ public partial class MainWindow
         // keeps at least one page; selecting all pages and deleting shows only a warning.
         if (pages.Count >= doc.Pages.Count) { _feedback.Toast("Dokumentet måste ha minst en sida.", ToastKind.Warning); return; }
         var ids = pages.Select(p => p.Id).ToHashSet();
-        doc.Commit(ChangeKind.General, () =>
+        doc.Commit(ChangeKind.Pages, () =>
         {
             doc.Pages.RemoveAll(p => ids.Contains(p.Id));
             // Annotations and selection entries for the removed pages go in the same commit, so no
@@ -284,7 +284,7 @@ public partial class MainWindow
         // If every file failed to convert (each failure already reported on its own), nothing is
         // committed and no empty undo step is recorded.
         if (newPages.Count == 0) return;
-        doc.Commit(ChangeKind.General, () =>
+        doc.Commit(ChangeKind.Pages, () =>
         {
             // Clamped because awaiting the conversions lets the page list change before this runs;
             // an index past the end would make InsertRange throw.
@@ -311,7 +311,7 @@ public partial class MainWindow
         // the first page instead, so at = 0 with pages of 595×842 gives a 595×842 blank.
         var dims = doc.Geometry(doc.Pages[Math.Clamp(at - 1, 0, doc.Pages.Count - 1)]);
         var (p, a) = doc.AddSource(PdfEngine.BlankPage(dims.Width, dims.Height), "tom sida");
-        doc.Commit(ChangeKind.General, () => doc.Pages.InsertRange(Math.Clamp(at, 0, doc.Pages.Count), p));
+        doc.Commit(ChangeKind.Pages, () => doc.Pages.InsertRange(Math.Clamp(at, 0, doc.Pages.Count), p));
         _viewer.ScrollToPage(at);
     }
 

@@ -30,7 +30,7 @@ public partial class MainWindow
         }
         // Counts distinct pages that carry a redaction mark, so several marks on one page count as
         // one page in the confirmation text.
-        int pageCount = s.Annots.Where(a => a.Type == AnnotType.Redaction).Select(a => a.PageId).Distinct().Count();
+        int pageCount = s.Annots.Where(a => a.Type == AnnotType.Redact).Select(a => a.PageId).Distinct().Count();
         var meta = new CheckBox { Content = "Ta bort metadata (författare, titel, program m.m.)", IsChecked = Settings.SanitizeOnRedact };
         var js = new CheckBox { Content = "Ta bort JavaScript och bifogade filer", IsChecked = Settings.RedactRemoveJavaScript };
         var bm = new CheckBox { Content = "Ta bort bokmärken", IsChecked = Settings.RedactRemoveBookmarks };
@@ -106,7 +106,7 @@ public partial class MainWindow
         var s = S; if (s is null || s.RedactionCount == 0) return;
         // Goes through Commit as an annotation change, so the removal can be undone like any other
         // annotation edit.
-        s.Commit(ChangeKind.Annotation, () => s.Annots.RemoveAll(a => a.Type == AnnotType.Redaction));
+        s.Commit(ChangeKind.Annots, () => s.Annots.RemoveAll(a => a.Type == AnnotType.Redact));
     }
 
     internal async Task<int> RunOcrAsync(bool onlyPagesWithoutText = true, bool quiet = false)

@@ -55,21 +55,21 @@ public partial class MainWindow
         }
 
         // PDF-skrivaren (virtuell skrivare som öppnar dokumentet i PdfStudio)
-        printerStatus = Ui.Text("…", 13, foreground: Ui.Res("Muted"));
-        printerButtons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 8) };
-        agent = new CheckBox { Content = "Starta PdfStudio i bakgrunden vid inloggning så att utskrifter tas emot", IsChecked = s.PrinterAgent };
+        var printerStatus = Ui.Text("…", 13, foreground: Ui.Res("Muted"));
+        var printerButtons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 8) };
+        var agent = new CheckBox { Content = "Starta PdfStudio i bakgrunden vid inloggning så att utskrifter tas emot", IsChecked = s.PrinterAgent };
         // Autostart is changed as soon as the box is clicked, not on Spara, so cancelling the
         // dialog does not undo it.
         agent.Click += (_, _) => App.Current.SetPrinterAgent(agent.IsChecked == true);
         // Fills printerStatus and printerButtons, so it must run after both are created.
-        RefreshPrinter();
+        RefreshPrinter(agent, printerButtons, printerStatus);
 
         // Standardprogram
         var appState = DefaultApp.GetState();
         var stateText = appState switch
         {
-            DefaultAppState.Yes => "PdfStudio är standardprogram för PDF-filer.",
-            DefaultAppState.No => "PdfStudio är inte standardprogram för PDF-filer.",
+            DefaultAppState.Default => "PdfStudio är standardprogram för PDF-filer.",
+            DefaultAppState.NotDefault => "PdfStudio är inte standardprogram för PDF-filer.",
             _ => "Kan inte avgöra vilket program som är standard.",
         };
         var defaultLabel = Ui.Text(stateText, 13, foreground: Ui.Res("Muted"));
@@ -77,31 +77,31 @@ public partial class MainWindow
         defaultButton.HorizontalAlignment = HorizontalAlignment.Left;
         defaultButton.Margin = new Thickness(0, 10, 0, 0);
 
-        // Reset before the first SectionHeader call so the first header of this dialog is treated
+        // Reset before the first SectionLabel call so the first header of this dialog is treated
         // as the first section again.
-        firstSection = true;
+        var firstSection = true;
         var stack = new StackPanel();
-        stack.Children.Add(SectionHeader("Allmänt"));
+        stack.Children.Add(SectionLabel("Allmänt", ref firstSection));
         stack.Children.Add(Row("Ditt namn (visas på kommentarer)", name));
         stack.Children.Add(Row("Standardzoom", zoom));
         stack.Children.Add(Row("Utseende", theme));
         stack.Children.Add(Row("Språk / Language", lang));
         stack.Children.Add(restore);
         stack.Children.Add(update);
-        stack.Children.Add(SectionHeader("Konvertering"));
+        stack.Children.Add(SectionLabel("Konvertering", ref firstSection));
         stack.Children.Add(Row("Konvertera Office-filer med", conv));
         stack.Children.Add(instRow);
         stack.Children.Add(pdfa);
-        stack.Children.Add(SectionHeader("Maskering"));
+        stack.Children.Add(SectionLabel("Maskering", ref firstSection));
         stack.Children.Add(Row("Bildkvalitet för maskerade sidor", quality));
         stack.Children.Add(sanitize);
         stack.Children.Add(confirm);
-        stack.Children.Add(SectionHeader("PDF-skrivare"));
+        stack.Children.Add(SectionLabel("PDF-skrivare", ref firstSection));
         stack.Children.Add(new TextBlock { Text = "Skrivaren ”PdfStudio” låter dig skapa PDF från alla program: välj Skriv ut och skrivaren PdfStudio. Dokumentet öppnas direkt här.", TextWrapping = TextWrapping.Wrap, Foreground = Ui.Res("Muted"), FontSize = 12.5, LineHeight = 19, Margin = new Thickness(0, 0, 0, 10) });
         stack.Children.Add(printerStatus);
         stack.Children.Add(printerButtons);
         stack.Children.Add(agent);
-        stack.Children.Add(SectionHeader("Standardprogram"));
+        stack.Children.Add(SectionLabel("Standardprogram", ref firstSection));
         stack.Children.Add(defaultLabel);
         stack.Children.Add(defaultButton);
         stack.Children.Add(new TextBlock { Text = "Windows öppnar inställningarna för standardappar. Välj PdfStudio för .pdf där.", TextWrapping = TextWrapping.Wrap, Foreground = Ui.Res("Faint"), FontSize = 12, Margin = new Thickness(0, 10, 0, 4) });

@@ -86,14 +86,9 @@ public partial class MainWindow : Window
         SetMode(Mode.Comment);
         var hit = s.Search(t => Patterns.FindText(t, "Bakgrund"))[0];
         var p1 = s.Pages[0].Id;
-        // Each Commit is its own undo step with ChangeKind.Annotation.
-        s.Commit(ChangeKind.Annotation, () => s.Add(new TextComment(TextComment.FreeFormatWidth) { X = 100, Y = 400, Width = 200, Height = 46, Text = hit.Text }, p1));
-        s.Commit(ChangeKind.Annotation, () => s.Add(new PdfStudio.Core.Rectangle { X = 400, Y = 500, Width = 150, Height = 80, Color = Rgb.Blue, Comment = "Granska formuleringen" }, p1));
+        s.Commit(ChangeKind.Annots, () => AddTestAnnotations(s, p1, hit));
         var sigImg = SignatureDialog.FromText("Test Testsson", SignatureDialog.AvailableScriptFonts()[0], System.Windows.Media.Color.FromRgb(22, 52, 150));
         Check("signature rendered from text", sigImg is { Width: > 100, Height: > 20 }, $"{sigImg?.Width}x{sigImg?.Height}");
-        if (sigImg != null)
-            s.Commit(ChangeKind.Annotation, () => s.Add(new ImageStamp(sigImg) { X = 380, Y = 90, Width = 170, Height = 57 }, p1));
-        s.Commit(ChangeKind.Annotation, () => s.Add(new PdfStudio.Core.FreeText { X = 100, Y = 560, Width = 200, Height = 40, Text = "Fri text", Color = Rgb.Blue }, p1));
         _viewer.SetTool(Tool.Arrow);
         Check("shape tools selectable", _viewer.Tool == Tool.Arrow, "");
         _viewer.SetTool(Tool.Select);
@@ -134,7 +129,7 @@ public partial class MainWindow : Window
         Shot("05-redact-search");
 
         // Redact the search results
-        s.Commit(ChangeKind.Annotation, () => { foreach (var h in hits) s.Add(new Redaction { Target = h.Bounds }, h.PageId); });
+        s.Commit(ChangeKind.Annots, () => s.Annots.AddRange(hits.Select(h => new Annot { PageId = h.PageId, Type = AnnotType.Redact, Author = "Test", Quads = [Quad.FromRect(PdfRect.Union(h.Rects))] })));
         _viewer.SetSearchHits([], -1);
 
         // Redact every occurrence of a name, then a whole page
@@ -300,8 +295,8 @@ public partial class MainWindow : Window
 
         // ------- Dialogs open without error -------
         var dialogShots = new List<string>();
-        // The hook records every dialog that opens, and is cleared after the loop.
-        Dialog.Shown = d => dialogShots.Add(d.Title ?? "");
+        // The hook screenshots every dialog that opens and closes it, and is cleared after the loop.
+        Dialog.Shown = d => ShotDialog(d, outDir, log, dialogShots);
         SetMode(Mode.View);
         foreach (var (title, open) in new (string Title, Action Open)[]
         {
@@ -309,7 +304,7 @@ public partial class MainWindow : Window
             ("Dokumentegenskaper", ShowProperties), ("Lösenordsskydd", ShowProtectionDialog),
             ("Sidnummer", ShowHeaderFooterDialog), ("Vattenstämpel", ShowWatermarkDialog),
             ("Maskera sidor", RedactPagesDialog), ("Maskeringslogg", ShowRedactionLog),
-            ("Signatur", ShowSignatureDialog), ("Komprimera", ShowCompressDialog), ("Exportera", ShowExportDialog),
+            ("Signatur", CreateSignature), ("Komprimera", () => _ = CompressDialogAsync()), ("Exportera", () => _ = ExportDialogAsync()),
             ("Rapportera problem", ShowReportProblem),
         })
         {
@@ -359,25 +354,11 @@ public partial class MainWindow : Window
         return failed;
 
         #region local helpers
-        void Check(string name, bool ok, string detail)
-        {
-            if (!ok) failed++;
-            log.Add((ok ? "PASS " : "FAIL ") + name + (string.IsNullOrEmpty(detail) ? "" : " — " + detail));
-        }
+        void Check(string name, bool ok, string detail) => MainWindow.Check(log, ref failed, name, ok, detail);
 
-        Task Wait(int ms) => Task.Delay(ms);
+        Task Wait(int ms) => SelfTestWait(ms);
 
-        void Shot(string name)
-        {
-            UpdateLayout();
-            // 96 dpi makes the bitmap size equal the window's size in device-independent units.
-            var bitmap = new RenderTargetBitmap((int)ActualWidth, (int)ActualHeight, 96, 96, PixelFormats.Pbgra32);
-            bitmap.Render(this);
-            var png = new PngBitmapEncoder();
-            png.Frames.Add(BitmapFrame.Create(bitmap));
-            using var file = File.Create(Path.Combine(outDir, name + ".png"));
-            png.Save(file);
-        }
+        void Shot(string name) => this.Shot(outDir, name);
         #endregion
     }
 
