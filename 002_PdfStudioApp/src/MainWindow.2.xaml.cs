@@ -245,6 +245,11 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         _feedback = new Feedback(Root);
+        _viewer = new PdfViewer();
+        _thumbs = new PageGrid(150);
+        _organizerWidth = Settings.OrganizerThumbWidth;
+        _organizer = new PageGrid(_organizerWidth);
+        _home = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Background = Ui.Res("Bg") };
 
         _comments = new CommentsPanel(_viewer);
         _search = new SearchPanel(_viewer, () => SetRightPanel("none"));
@@ -316,14 +321,7 @@ public partial class MainWindow : Window
         RestoreWindowBounds();
 
         Drop += OnFileDrop;
-        DragOver += (_, e) =>
-        {
-            e.Effects = e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop)
-                ? System.Windows.DragDropEffects.Copy : System.Windows.DragDropEffects.None;
-            // Marking the event handled keeps child controls from overriding the copy-or-none
-            // cursor.
-            e.Handled = true;
-        };
+        DragOver += OnFileDragOver;
         PreviewKeyDown += OnKey;
         Loaded += (_, _) => _ = AutoCheckForUpdatesAsync();
         // Releasing Space or losing focus always ends the temporary hand tool, so it cannot stay

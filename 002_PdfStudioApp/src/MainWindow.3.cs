@@ -16,12 +16,7 @@ public partial class MainWindow : Window
     {
         var s = S;
         var menu = new System.Windows.Controls.ContextMenu { PlacementTarget = anchor, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-        void Item(string label, Action run, bool enabled = true, string? gesture = null)
-        {
-            var item = new System.Windows.Controls.MenuItem { Header = label, IsEnabled = enabled, InputGestureText = gesture ?? "" };
-            item.Click += (_, _) => run();
-            menu.Items.Add(item);
-        }
+        void Item(string label, Action run, bool enabled = true, string? gesture = null) => AddMenuItem(menu, label, run, enabled, gesture);
         Item("Skapa PDF…", () => _ = CreatePdfDialogAsync(), true);
         Item("Kombinera filer…", () => _ = CombineDialogAsync(), true);
         Item("Konvertera flera filer…", () => _ = BatchDialogAsync(), true);
@@ -179,7 +174,7 @@ public partial class MainWindow : Window
                 // The width is saved on mouse-up rather than on every value change, so dragging
                 // does not write settings and refresh the organiser for each step. Dragging with
                 // the keyboard does not save.
-                slider.PreviewMouseUp += (_, _) => { Settings.OrganizerThumbWidth = (int)slider.Value; Settings.Save(); _organizer.Refresh(); };
+                slider.PreviewMouseUp += (_, _) => { Settings.OrganizerThumbWidth = (int)slider.Value; Settings.Save(); OrganizerSliderReleased(slider); };
                 SubBarRight.Children.Add(Icons.Get("image", 14, Ui.Res("Muted")));
                 SubBarRight.Children.Add(slider);
                 // Pages mode returns here so the page navigation and zoom controls below are only
@@ -207,16 +202,7 @@ public partial class MainWindow : Window
             HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center,
             Padding = new Thickness(2, 0, 2, 0),
         };
-        _pageBox.PreviewKeyDown += (_, e) =>
-        {
-            if (e.Key != Key.Enter) return;
-            // Typed page numbers are 1-based and the viewer is 0-based, so "3" goes to index 2.
-            // Text that isn't a number is ignored but still marks Enter as handled.
-            if (int.TryParse(_pageBox.Text, out var page)) _viewer.ScrollToPage(page - 1);
-            e.Handled = true;
-        };
-        // The whole number is selected on focus, so typing replaces it instead of appending to it.
-        _pageBox.GotKeyboardFocus += (_, _) => _pageBox.SelectAll();
+        WirePageBox();
         right.Add(_pageBox);
         right.Add(Ui.Text($"  av {s.Pages.Count}", 13, null, Ui.Res("Muted")));
         right.Add(Ui.Tool("right", null, "Nästa sida", () => _viewer.ScrollToPage(_viewer.CurrentPage + 1), true));
@@ -228,8 +214,8 @@ public partial class MainWindow : Window
         zoomBtn.Click += (_, _) => ShowZoomMenu(zoomBtn);
         right.Add(zoomBtn);
         right.Add(Ui.Tool("plus", null, "Zooma in (Ctrl +)", () => _viewer.ZoomStep(true), true));
-        right.Add(Ui.Toggle("fitWidth", null, "Anpassa till bredd (Ctrl+0)", _viewer.ZoomMode == ZoomMode.FitWidth, () => _viewer.SetZoomMode(ZoomMode.FitWidth), true));
-        right.Add(Ui.Toggle("fitPage", null, "Anpassa till sida", _viewer.ZoomMode == ZoomMode.FitPage, () => _viewer.SetZoomMode(ZoomMode.FitPage), true));
+        right.Add(Ui.Toggle("fitWidth", null, "Anpassa till bredd (Ctrl+0)", _viewer.ZoomMode == ZoomMode.FitWidth, Viewer_FitWidth, true));
+        right.Add(Ui.Toggle("fitPage", null, "Anpassa till sida", _viewer.ZoomMode == ZoomMode.FitPage, Viewer_for_organizer_FitPage, true));
     }
 
     private void AddRedactStyle(System.Windows.Controls.UIElementCollection left)

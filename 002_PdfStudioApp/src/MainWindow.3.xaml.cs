@@ -43,7 +43,7 @@ public partial class MainWindow : Window
                 case Key.Y when !textInput: if (s != null) s.Redo(); break;
                 case Key.OemPlus: case Key.Add: if (s != null) _viewer.ZoomStep(true); break;
                 case Key.OemMinus: case Key.Subtract: if (s != null) _viewer.ZoomStep(false); break;
-                case Key.D0: case Key.NumPad0: if (s != null) { _viewer.SetZoomMode(ZoomMode.FitWidth); RenderSubBar(); } break;
+                case Key.D0: case Key.NumPad0: if (s != null) Viewer_FitWidth(); break;
                 default: handled = false; break;
             }
             // Unknown chords stay unhandled so other handlers and controls still receive them.
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
         Add("En sida i taget", "onePage", _viewer.Layout == PageLayout.Single, () => SetPageLayout(PageLayout.Single));
         Add("Två sidor bredvid varandra", "twoPages", _viewer.Layout == PageLayout.Two, () => SetPageLayout(PageLayout.Two));
         menu.Items.Add(new Separator());
-        Add("Mörka sidor (läsläge)", "moon", _viewer.Options.DarkPages, () => _viewer.Options.DarkPages = !_viewer.Options.DarkPages);
+        Add("Mörka sidor (läsläge)", "moon", _viewer.Options.DarkPages, ToggleDarkPages);
         Add("Helskärm", "fullscreen", _fullscreen, () => SetFullscreen(!_fullscreen), "F11");
         menu.Items.Add(new Separator());
         // Utseende (ljust/mörkt) från menyn.

@@ -138,6 +138,6 @@ public partial class MainWindow
         // Språket ändras först efter omstart. Omstart sker bara om användaren själv väljer det.
         if (needRestart)
             _feedback.Toast(Loc.Resolve(newLang) == "en" ? "The language changes when PdfStudio restarts." : "Språket ändras när PdfStudio startas om.", ToastKind.Info,
-                (Loc.Resolve(newLang) == "en" ? "Restart now" : "Starta om nu", RestartApp), 10);
+                (Loc.Resolve(newLang) == "en" ? "Restart now" : "Starta om nu", () => _ = RestartAsync()), 10);
     }
 }
