@@ -174,7 +174,7 @@ public partial class MainWindow : Window
     private static void RenderWatermarkColors(StackPanel colors, Decorations d)
     {
         colors.Children.Clear();
-        foreach (var c in new[] { new Rgb(0.85, 0.15, 0.15), new Rgb(0.45, 0.47, 0.52), new Rgb(0.12, 0.35, 0.85), new Rgb(0.08, 0.55, 0.25) })
+        foreach (var c in Decorations.WatermarkColors)
         {
             // Colours are compared by hex string, so a swatch shows as selected when the stored
             // colour maps to the same hex value even if its doubles differ slightly.
