@@ -31,7 +31,8 @@ public static class Compressor
             // the page's long side at the chosen resolution.
             var maxSide = Math.Max(page.Width.Point, page.Height.Point) / 72 * o.Dpi;
             var xobjects = Pdf.Deref((Pdf.Deref(page.Elements["/Resources"]) as PdfDictionary)?.Elements["/XObject"]) as PdfDictionary;
-            foreach (var item in xobjects?.Elements.Values ?? Enumerable.Empty<PdfItem>())
+            if (xobjects == null) continue;
+            foreach (var item in xobjects.Elements.Values)
                 if (Pdf.Deref(item) is PdfDictionary img && seen.Add(img) && Recompress(img, maxSide, o, codec)) count++;
         }
         if (count == 0) return new(pdf, pdf.Length, pdf.Length, 0);
@@ -88,13 +89,14 @@ public static class Compressor
     private static byte[] Downsample(byte[] src, int w, int h, int nw, int nh)
     {
         var dst = new byte[nw * nh * 4];
+        Span<int> sum = stackalloc int[4];
         for (var y = 0; y < nh; y++)
         {
             int sy1 = y * h / nh, sy2 = Math.Max(sy1 + 1, (y + 1) * h / nh);
             for (var x = 0; x < nw; x++)
             {
                 int sx1 = x * w / nw, sx2 = Math.Max(sx1 + 1, (x + 1) * w / nw);
-                Span<int> sum = stackalloc int[4];
+                sum.Clear();
                 for (var sy = sy1; sy < sy2; sy++)
                     for (var sx = sx1; sx < sx2; sx++)
                         for (var c = 0; c < 4; c++) sum[c] += src[(sy * w + sx) * 4 + c];
