@@ -63,7 +63,7 @@ public static class Compressor
         if (scale >= 1 && filter == "DCTDecode") return false;
         int nw = Math.Max(1, (int)(w * scale)), nh = Math.Max(1, (int)(h * scale));
         if (scale < 1) bgra = Downsample(bgra, w, h, nw, nh);
-        var gray = Pdf.NameOf(img.Elements["/ColorSpace"]) == "DeviceGray" || IsGray(bgra);
+        var gray = Pdf.NameOf(img.Elements["/ColorSpace"]) == "DeviceGray" || PdfEngine.IsGray(bgra);
         var jpeg = codec.EncodeJpeg(nw, nh, bgra, gray, o.Quality);
         if (jpeg.Length >= img.Stream.Value.Length) return false;
 
@@ -75,13 +75,6 @@ public static class Compressor
         img.Elements["/Height"] = new PdfInteger(nh);
         img.Elements["/ColorSpace"] = Pdf.Name(gray ? "DeviceGray" : "DeviceRGB");
         img.Elements["/BitsPerComponent"] = new PdfInteger(8);
-        return true;
-    }
-
-    private static bool IsGray(byte[] bgra)
-    {
-        for (var i = 0; i < bgra.Length; i += 4)
-            if (bgra[i] != bgra[i + 1] || bgra[i + 1] != bgra[i + 2]) return false;
         return true;
     }
 

@@ -854,10 +854,7 @@ public static class PdfEngine
     /// <summary>Adds an /Image XObject; grayscale when the source is (scans).</summary>
     public static PdfReference ImageXObject(PdfDocument doc, int w, int h, byte[] bgra, bool withAlpha = false)
     {
-        // The image is gray only when B = G = R for every pixel. Empty input counts as gray.
-        var gray = true;
-        for (var i = 0; i < bgra.Length && gray; i += 4)
-            if (bgra[i] != bgra[i + 1] || bgra[i + 1] != bgra[i + 2]) gray = false;
+        var gray = IsGray(bgra);
 
         byte[] rgb;
         if (gray)
@@ -919,6 +916,14 @@ public static class PdfEngine
             }
         }
         return Pdf.Register(doc, img);
+    }
+
+    /// <summary>True when B = G = R for every pixel. Empty input counts as gray.</summary>
+    internal static bool IsGray(byte[] bgra)
+    {
+        for (var i = 0; i < bgra.Length; i += 4)
+            if (bgra[i] != bgra[i + 1] || bgra[i + 1] != bgra[i + 2]) return false;
+        return true;
     }
 
     internal static SignatureImage? ReadImage(PdfDictionary img)
