@@ -43,7 +43,7 @@ public static class Patterns
     /// <summary>Luhn-kontroll över de tio sista siffrorna (personnummer, organisationsnummer, bankgiro).</summary>
     private static bool Luhn(string value)
     {
-        var digits = value.Where(char.IsAsciiDigit).Select(c => c - '0').ToArray();
+        var digits = value.Where(char.IsAsciiDigit).Select(c => c - '0').TakeLast(10).ToArray();
         var sum = 0;
         for (var i = 0; i < digits.Length; i++)
         {

@@ -127,10 +127,9 @@ public partial class MainWindow : Window
 					else
 					{
 						// Later files are added as extra sources, and their pages and annotations
-						// are appended in list order.
+						// are appended in list order inside a Commit, so saving rebuilds every page.
 						var (newPages, newAnnots) = target.AddSource(bytes, Path.GetFileName(f));
-						target.Pages.AddRange(newPages);
-						target.Annots.AddRange(newAnnots);
+						target.Commit(ChangeKind.Pages, () => { target.Pages.AddRange(newPages); target.Annots.AddRange(newAnnots); });
 					}
 				}
 				catch (Exception ex) { ShowConversionError(ex, f); }

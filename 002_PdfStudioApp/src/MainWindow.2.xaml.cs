@@ -248,7 +248,7 @@ public partial class MainWindow : Window
         _viewer = new PdfViewer();
         _thumbs = new PageGrid(150);
         _organizerWidth = Settings.OrganizerThumbWidth;
-        _organizer = new PageGrid(_organizerWidth);
+        _organizer = new PageGrid(_organizerWidth) { ActivateOnDoubleClick = true };
         _home = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Background = Ui.Res("Bg") };
 
         _comments = new CommentsPanel(_viewer);
@@ -271,6 +271,8 @@ public partial class MainWindow : Window
         _viewer.Options.DarkPages = Settings.DarkPages;
         // Options and layout are set from settings before the viewer is added to the content host.
         _viewer.SetLayout(ParseLayout(Settings.PageLayout));
+        // "100" is the viewer's own starting zoom; the fit modes apply once a document is laid out.
+        if (Settings.DefaultZoom is "fit-width" or "fit-page") _viewer.SetZoomMode(Settings.DefaultZoom == "fit-page" ? ZoomMode.FitPage : ZoomMode.FitWidth);
         _viewer.RedactAllRequested += text =>
         {
             if (S is null) return;

@@ -32,7 +32,7 @@ public partial class MainWindow
     {
         if (k == ChangeKind.Pages) _bookmarkCache.Remove(s.Primary);
         if (s != _active) { RenderTabs(); return; }
-        if (k == ChangeKind.Annots) _comments.Refresh();
+        if (k is ChangeKind.Annots or ChangeKind.Pages) _comments.Refresh();
         if (k is ChangeKind.Meta or ChangeKind.Selection) RenderAll();
     }
 
@@ -174,6 +174,7 @@ public partial class MainWindow
     private void SetRightPanel(string which)
     {
         if (_right == "search" && which != "search") _search.Clear();
+        if (_right == "redact" && which != "redact") _redact.Clear();
         _right = which;
         RightPanel.Child = which switch { "search" => _search, "redact" => _redact, _ => null };
         RightPanel.Visibility = RightPanel.Child == null ? Visibility.Collapsed : Visibility.Visible;

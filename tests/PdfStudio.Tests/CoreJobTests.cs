@@ -130,6 +130,23 @@ public class CoreJobTests
     }
 
     [Fact]
+    public void CombinedFilesAreAllSavedWithTheirAnnotations()
+    {
+        using var second = TestPdf.Open(TestPdf.Make("Två", "Tre"));
+        second.Commit(ChangeKind.Annots, () => second.Annots.Add(new Annot { PageId = second.Pages[1].Id, Type = AnnotType.Note, Rect = new PdfRect(300, 300, 322, 322), Contents = "Notis" }));
+        using var s = TestPdf.Open(TestPdf.Make("Ett"));
+        s.Commit(ChangeKind.Pages, () => {
+            var (pages, annots) = s.AddSource(second.BuildBytesForSave(), "b.pdf");
+            s.Pages.AddRange(pages);
+            s.Annots.AddRange(annots);
+        });
+        var bytes = s.BuildBytesForSave();
+        Assert.Equal(["Ett", "Två", "Tre"], Enumerable.Range(0, 3).Select(i => TestPdf.Text(bytes, i).Trim()));
+        using var back = TestPdf.Open(bytes);
+        Assert.Equal(back.Pages[2].Id, back.Annots.Single().PageId);
+    }
+
+    [Fact]
     public void WatermarkAndHeaderFooterAppearInTheOutput()
     {
         using var s = TestPdf.Open(TestPdf.Make("Innehåll", "Mer"));

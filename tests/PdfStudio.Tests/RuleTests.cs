@@ -29,6 +29,7 @@ public class RuleTests
         var hits = Patterns.FindPatterns(text, ["personnummer", "email"]);
         Assert.Equal(["811218-9876", "anna@exempel.se"], hits.Select(h => h.Text));
         Assert.Equal(text.IndexOf("anna"), hits[1].Start);
+        Assert.Equal(["19811218-9876", "198112189876"], Patterns.FindPatterns("19811218-9876 och 198112189876", ["personnummer"]).Select(h => h.Text));
     }
 
     [Fact]

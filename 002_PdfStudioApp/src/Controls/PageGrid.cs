@@ -7,8 +7,8 @@ using PdfStudio.Core;
 
 namespace PdfStudio.App.Controls;
 
-/// <summary>Sidornas miniatyrer: i sidopanelen och som sidorganiseraren (läget Sidor). Klick aktiverar en sida,
-/// Ctrl/Skift markerar flera (i <see cref="DocumentSession.SelectedPages"/>), högerklick ber om en meny,
+/// <summary>Sidornas miniatyrer: i sidopanelen och som sidorganiseraren (läget Sidor). Klick aktiverar en sida
+/// (i organiseraren markerar klick och dubbelklick aktiverar), Ctrl/Skift markerar flera (i <see cref="DocumentSession.SelectedPages"/>), högerklick ber om en meny,
 /// dragning ändrar ordningen och filer som släpps mellan sidorna infogas där.</summary>
 public sealed class PageGrid : ScrollViewer
 {
@@ -20,6 +20,8 @@ public sealed class PageGrid : ScrollViewer
     private Point? _pressAt;
 
     public event Action<int>? Activated;
+    /// <summary>Organiseraren: ett klick markerar, ett dubbelklick aktiverar.</summary>
+    public bool ActivateOnDoubleClick { get; init; }
     public event Action<int, FrameworkElement>? ContextRequested;
     public event Action<string[], int>? FilesDropped;
 
@@ -31,7 +33,8 @@ public sealed class PageGrid : ScrollViewer
         AllowDrop = true;
         DragOver += (_, e) =>
         {
-            e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) || e.Data.GetDataPresent(PagesFormat) ? DragDropEffects.Move : DragDropEffects.None;
+            e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy
+                : e.Data.GetDataPresent(PagesFormat) ? DragDropEffects.Move : DragDropEffects.None;
             e.Handled = true;
         };
         Drop += OnDrop;
@@ -63,6 +66,7 @@ public sealed class PageGrid : ScrollViewer
         _panel.Children.Clear();
         if (_s == null) return;
         var s = _s;
+        _anchor = Math.Min(_anchor, s.Pages.Count - 1);
         for (var i = 0; i < s.Pages.Count; i++)
         {
             var entry = s.Pages[i];
@@ -71,7 +75,11 @@ public sealed class PageGrid : ScrollViewer
             var item = new StackPanel { Margin = new Thickness(8), Tag = i, Background = Brushes.Transparent };
             item.Children.Add(new Border { BorderThickness = new Thickness(3), Background = Brushes.White, Child = image });
             item.Children.Add(Ui.Text((i + 1).ToString(), 12, null, Ui.Res("Muted")).With(t => t.HorizontalAlignment = HorizontalAlignment.Center));
-            item.MouseLeftButtonDown += (_, e) => { _pressAt = e.GetPosition(this); };
+            item.MouseLeftButtonDown += (_, e) =>
+            {
+                _pressAt = e.GetPosition(this);
+                if (ActivateOnDoubleClick && e.ClickCount == 2) { _pressAt = null; Activated?.Invoke((int)item.Tag); }
+            };
             item.MouseLeftButtonUp += (_, _) => { if (_pressAt != null) Click((int)item.Tag); _pressAt = null; };
             item.MouseRightButtonUp += (_, e) =>
             {
@@ -116,7 +124,7 @@ public sealed class PageGrid : ScrollViewer
         else
         {
             Select([index], index);
-            Activated?.Invoke(index);
+            if (!ActivateOnDoubleClick) Activated?.Invoke(index);
         }
     }
 

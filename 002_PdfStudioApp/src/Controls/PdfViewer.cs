@@ -2069,8 +2069,10 @@ public sealed class PdfViewer : ScrollViewer
         // fall through to the scroll viewer.
         if (e.Key == Key.Delete && _s?.SelectedAnnotId != null) { DeleteSelected(); e.Handled = true; return; }
         if (e.Key == Key.C && (Keyboard.Modifiers & ModifierKeys.Control) != 0 && HasTextSelection) { CopySelection(); e.Handled = true; return; }
-        if (e.Key == Key.PageDown) { ScrollToPage(CurrentPage + 1); e.Handled = true; return; }
-        if (e.Key == Key.PageUp) { ScrollToPage(CurrentPage - 1); e.Handled = true; return; }
+        // Two-page layout turns a spread at a time.
+        var step = Layout == PageLayout.Two ? 2 : 1;
+        if (e.Key == Key.PageDown) { ScrollToPage(CurrentPage + step); e.Handled = true; return; }
+        if (e.Key == Key.PageUp) { ScrollToPage(CurrentPage - step); e.Handled = true; return; }
         base.OnKeyDown(e);
     }
 

@@ -60,6 +60,9 @@ public sealed class RedactPanel : DockPanel
         _mark.IsEnabled = false;
     }
 
+    /// <summary>Tar bort träffarna från sidorna när panelen stängs; listan står kvar.</summary>
+    public void Clear() => _viewer.SetSearchHits([], -1);
+
     private void Run()
     {
         if (_s is null) return;
