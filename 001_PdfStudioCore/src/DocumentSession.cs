@@ -275,10 +275,13 @@ public sealed class DocumentSession : IDisposable
         return marks.Count;
     }
 
-    public int MarkAllOccurrences(string text, Rgb? fill, string? overlayText, string author)
+    public int MarkAllOccurrences(string text, Rgb? fill, string? overlayText, string author) =>
+        MarkHits(Search(t => Patterns.FindText(t, text, false, false)), fill, overlayText, author);
+
+    /// <summary>Turns search hits into redaction marks in one undo step; returns how many.</summary>
+    public int MarkHits(IEnumerable<SearchHit> hits, Rgb? fill, string? overlayText, string? author)
     {
         // Each search hit becomes one mark with one quad per rect.
-        var hits = Search(t => Patterns.FindText(t, text, false, false));
         var marks = hits.Select(h => new Annot
         {
             PageId = h.PageId, Type = AnnotType.Redact, Color = Rgb.Black, Fill = fill,

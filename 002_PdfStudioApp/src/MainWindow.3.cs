@@ -193,7 +193,7 @@ public partial class MainWindow : Window
         viewBtn.Click += (_, _) => ShowViewMenu(viewBtn);
         right.Add(viewBtn);
         right.Add(Ui.Separator());
-        right.Add(Ui.Tool("left", null, "Föregående sida", () => _viewer.ScrollToPage(_viewer.CurrentPage - (_viewer.Layout == PageLayout.Two ? 2 : 1)), true));
+        right.Add(Ui.Tool("left", null, "Föregående sida", () => _viewer.StepPage(-1), true));
         _pageBox = new System.Windows.Controls.TextBox
         {
             Width = 46,
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
         WirePageBox();
         right.Add(_pageBox);
         right.Add(Ui.Text($"  av {s.Pages.Count}", 13, null, Ui.Res("Muted")));
-        right.Add(Ui.Tool("right", null, "Nästa sida", () => _viewer.ScrollToPage(_viewer.CurrentPage + (_viewer.Layout == PageLayout.Two ? 2 : 1)), true));
+        right.Add(Ui.Tool("right", null, "Nästa sida", () => _viewer.StepPage(1), true));
         right.Add(Ui.Separator());
         right.Add(Ui.Tool("minus", null, "Zooma ut (Ctrl −)", () => _viewer.ZoomStep(false), true));
         var zoomBtn = new System.Windows.Controls.Button { Style = Ui.Style("Btn"), Height = 28, MinWidth = 60, Padding = new Thickness(6, 0, 6, 0) };

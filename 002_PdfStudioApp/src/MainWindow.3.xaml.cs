@@ -60,12 +60,9 @@ public partial class MainWindow : Window
         if (CurrentMode == Mode.View && (_viewer.Layout == PageLayout.Single || _fullscreen) &&
             key is Key.Right or Key.Left or Key.PageDown or Key.PageUp)
         {
-            // Two-page layout turns a spread at a time, so the step is 2; single page or
-            // fullscreen in other layouts step by 1.
-            var step = _viewer.Layout == PageLayout.Two ? 2 : 1;
-            // The target page index is not clamped here, so going before the first or past the
-            // last page relies on ScrollToPage.
-            _viewer.ScrollToPage(_viewer.CurrentPage + ((key == Key.Right || key == Key.PageDown) ? 1 : -1) * step);
+            // Two-page layout turns a spread at a time; StepPage leaves the clamping to
+            // ScrollToPage.
+            _viewer.StepPage((key == Key.Right || key == Key.PageDown) ? 1 : -1);
             e.Handled = true;
             return;
         }

@@ -43,17 +43,23 @@ public partial class MainWindow
         _active = s;
         if (changed)
         {
-            _viewer.SetSession(s);
-            _thumbs.SetSession(s);
-            _organizer.SetSession(s);
-            _comments.SetSession(s);
-            _search.SetSession(s);
-            _redact.SetSession(s);
+            ShowInPanels(s);
             _viewer.SetTool(DefaultTool(CurrentMode));
             if (_pageOf.TryGetValue(s, out var page))
                 Dispatcher.BeginInvoke(() => { if (S == s) _viewer.ScrollToPage(page); }, DispatcherPriority.Background);
         }
         RenderAll();
+    }
+
+    /// <summary>The viewer, thumbnails, organizer and panels all show <paramref name="s"/>.</summary>
+    private void ShowInPanels(DocumentSession? s)
+    {
+        _viewer.SetSession(s);
+        _thumbs.SetSession(s);
+        _organizer.SetSession(s);
+        _comments.SetSession(s);
+        _search.SetSession(s);
+        _redact.SetSession(s);
     }
 
     private async Task CloseSessionAsync(DocumentSession s)
@@ -71,8 +77,7 @@ public partial class MainWindow
             if (_sessions.Count > 0) Activate(_sessions[Math.Min(i, _sessions.Count - 1)]);
             else
             {
-                foreach (var set in new Action<DocumentSession?>[] { _viewer.SetSession, _thumbs.SetSession, _organizer.SetSession, _comments.SetSession, _search.SetSession, _redact.SetSession })
-                    set(null);
+                ShowInPanels(null);
                 SetRightPanel("none");
                 RenderAll();
             }

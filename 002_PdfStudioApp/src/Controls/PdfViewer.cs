@@ -323,6 +323,10 @@ public sealed class PdfViewer : ScrollViewer
         }
     }
 
+    /// <summary>Next (1) or previous (−1) page; two-page layout turns a spread at a time, as
+    /// CurrentPage is the left page of its row.</summary>
+    public void StepPage(int direction) => ScrollToPage(CurrentPage + direction * (Layout == PageLayout.Two ? 2 : 1));
+
     public void ScrollToPage(int i)
     {
         if (_views.Count == 0) return;
@@ -2069,10 +2073,8 @@ public sealed class PdfViewer : ScrollViewer
         // fall through to the scroll viewer.
         if (e.Key == Key.Delete && _s?.SelectedAnnotId != null) { DeleteSelected(); e.Handled = true; return; }
         if (e.Key == Key.C && (Keyboard.Modifiers & ModifierKeys.Control) != 0 && HasTextSelection) { CopySelection(); e.Handled = true; return; }
-        // Two-page layout turns a spread at a time.
-        var step = Layout == PageLayout.Two ? 2 : 1;
-        if (e.Key == Key.PageDown) { ScrollToPage(CurrentPage + step); e.Handled = true; return; }
-        if (e.Key == Key.PageUp) { ScrollToPage(CurrentPage - step); e.Handled = true; return; }
+        if (e.Key == Key.PageDown) { StepPage(1); e.Handled = true; return; }
+        if (e.Key == Key.PageUp) { StepPage(-1); e.Handled = true; return; }
         base.OnKeyDown(e);
     }
 

@@ -102,11 +102,18 @@ public static class Ui
         var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
         return decoder.Frames.Select(f =>
         {
-            var bgra = new FormatConvertedBitmap(f, PixelFormats.Bgra32, null, 0);
-            var px = new byte[bgra.PixelWidth * bgra.PixelHeight * 4];
-            bgra.CopyPixels(px, bgra.PixelWidth * 4, 0);
-            return (bgra.PixelWidth, bgra.PixelHeight, px, f.DpiX, f.DpiY);
+            var (w, h, px) = Pixels(f);
+            return (w, h, px, f.DpiX, f.DpiY);
         }).ToList();
+    }
+
+    /// <summary>Bildens pixlar som BGRA.</summary>
+    public static (int W, int H, byte[] Bgra) Pixels(BitmapSource source)
+    {
+        var bgra = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
+        var px = new byte[bgra.PixelWidth * bgra.PixelHeight * 4];
+        bgra.CopyPixels(px, bgra.PixelWidth * 4, 0);
+        return (bgra.PixelWidth, bgra.PixelHeight, px);
     }
 
     /// <summary>Kör <paramref name="f"/> på elementet och lämnar tillbaka det, för att bygga i ett uttryck.</summary>

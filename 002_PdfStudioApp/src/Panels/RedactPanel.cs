@@ -90,16 +90,9 @@ public sealed class RedactPanel : DockPanel
     private void Mark()
     {
         if (_s is null) return;
-        var chosen = _hits.Where(h => h.Box.IsChecked == true).Select(h => h.Hit).ToList();
-        var marks = chosen.Select(h => new Annot
-        {
-            PageId = h.PageId, Type = AnnotType.Redact, Color = Rgb.Black, Fill = _viewer.Options.RedactFill,
-            OverlayText = string.IsNullOrWhiteSpace(_viewer.Options.RedactLabel) ? null : _viewer.Options.RedactLabel.Trim(),
-            Author = _author(), Quads = [.. h.Rects.Select(Quad.FromRect)],
-        }).ToList();
-        if (marks.Count == 0) return;
-        _s.Commit(ChangeKind.Annots, () => _s.Annots.AddRange(marks));
-        _summary.Text = $"{marks.Count} träffar markerades för maskering.";
+        var count = _s.MarkHits(_hits.Where(h => h.Box.IsChecked == true).Select(h => h.Hit), _viewer.Options.RedactFill, _viewer.Options.RedactLabel, _author());
+        if (count == 0) return;
+        _summary.Text = $"{count} träffar markerades för maskering.";
         _viewer.SetSearchHits([], -1);
         _results.Children.Clear();
         _hits = [];

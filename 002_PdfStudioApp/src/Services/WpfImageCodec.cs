@@ -12,14 +12,7 @@ public sealed class WpfImageCodec : IImageCodec
 
     public (int, int, byte[])? DecodeJpeg(byte[] data)
     {
-        try
-        {
-            var frame = new JpegBitmapDecoder(new MemoryStream(data), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
-            var bgra = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
-            var px = new byte[bgra.PixelWidth * bgra.PixelHeight * 4];
-            bgra.CopyPixels(px, bgra.PixelWidth * 4, 0);
-            return (bgra.PixelWidth, bgra.PixelHeight, px);
-        }
+        try { return Controls.Ui.Pixels(new JpegBitmapDecoder(new MemoryStream(data), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0]); }
         catch { return null; }
     }
 
