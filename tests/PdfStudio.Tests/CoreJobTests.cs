@@ -39,6 +39,8 @@ public class CoreJobTests
     {
         var restricted = PdfEngine.Protect(TestPdf.Make("Hemligt"), new Protection { OwnerPassword = "ägare", AllowEdit = false });
         using (var ro = TestPdf.Open(restricted)) Assert.True(ro.ReadOnly);
+        var userOnly = PdfEngine.Protect(TestPdf.Make("Hemligt"), new Protection { UserPassword = "abc123", AllowEdit = false });
+        using (var ro = TestPdf.Open(userOnly, "abc123")) Assert.True(ro.ReadOnly);
         var bytes = PdfEngine.Protect(TestPdf.Make("Hemligt"), new Protection { UserPassword = "abc123" });
         Assert.False(Assert.Throws<PdfPasswordException>(() => TestPdf.Open(bytes)).WrongPassword);
         Assert.True(Assert.Throws<PdfPasswordException>(() => TestPdf.Open(bytes, "fel")).WrongPassword);
@@ -55,6 +57,8 @@ public class CoreJobTests
         Assert.Equal([0, 0, 2], hits.Select(h => h.PageIndex));
         Assert.All(hits, h => Assert.NotEmpty(h.Rects));
         Assert.True(hits[1].Rects[0].X1 > hits[0].Rects[0].X2);
+        var twoLines = s.Text(s.Pages[0]);
+        Assert.Equal(2, twoLines.RectsForRange(0, twoLines.Chars.Count).Count);
     }
 
     [Fact]
@@ -81,6 +85,18 @@ public class CoreJobTests
         Assert.Equal(s.Annots.Select(a => a.Type).Order().ToList(), got);
         Assert.Equal("Notis", back.Annots.Single(a => a.Type == AnnotType.Note).Contents);
         Assert.True(back.Annots.Single(a => a.Type == AnnotType.Line).Arrow);
+
+        var doc = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(TestPdf.Make("Direkt")), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+        var note = new PdfSharp.Pdf.PdfDictionary(doc);
+        note.Elements["/Subtype"] = new PdfSharp.Pdf.PdfName("/Text");
+        note.Elements["/Rect"] = new PdfSharp.Pdf.PdfArray(doc, new PdfSharp.Pdf.PdfReal(300), new PdfSharp.Pdf.PdfReal(300), new PdfSharp.Pdf.PdfReal(322), new PdfSharp.Pdf.PdfReal(322));
+        doc.Pages[0].Elements["/Annots"] = new PdfSharp.Pdf.PdfArray(doc, note);
+        var ms = new MemoryStream();
+        doc.Save(ms);
+        using var direct = TestPdf.Open(ms.ToArray());
+        direct.Commit(ChangeKind.Pages, () => direct.Pages[0].Rotation = 90);
+        using var again = TestPdf.Open(direct.BuildBytesForSave());
+        Assert.Single(again.Annots);
     }
 
     [Fact]
@@ -162,29 +178,40 @@ public class CoreJobTests
     public void FormFieldValueIsInTheSavedFile()
     {
         using var s = TestPdf.Open(FormPdf());
-        var field = Assert.Single(s.Fields);
-        Assert.Equal(("namn", FieldKind.Text), (field.Name, field.Kind));
+        Assert.Equal([("namn", FieldKind.Text), ("land", FieldKind.Choice)], s.Fields.Select(f => (f.Name, f.Kind)));
+        Assert.Equal(["se", "no"], s.Fields[1].Options);
+        Assert.Contains(s.Fields[1].Value, s.Fields[1].Options);
         s.SetFieldValue("namn", "Kalle Anka");
+        s.SetFieldValue("land", "se");
         using var back = TestPdf.Open(s.BuildBytesForSave());
-        Assert.Equal("Kalle Anka", back.Fields.Single().Value);
+        Assert.Equal(["Kalle Anka", "se"], back.Fields.Select(f => f.Value));
     }
 
     internal static byte[] FormPdf()
     {
         var doc = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(PdfEngine.BlankPage(595, 842)), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
-        var field = new PdfSharp.Pdf.PdfDictionary(doc);
-        field.Elements["/Type"] = new PdfSharp.Pdf.PdfName("/Annot");
-        field.Elements["/Subtype"] = new PdfSharp.Pdf.PdfName("/Widget");
-        field.Elements["/FT"] = new PdfSharp.Pdf.PdfName("/Tx");
-        field.Elements["/T"] = new PdfSharp.Pdf.PdfString("namn");
-        field.Elements["/V"] = new PdfSharp.Pdf.PdfString("");
-        field.Elements["/DA"] = new PdfSharp.Pdf.PdfString("/Helv 12 Tf 0 g");
-        field.Elements["/Rect"] = new PdfSharp.Pdf.PdfArray(doc, new PdfSharp.Pdf.PdfReal(72), new PdfSharp.Pdf.PdfReal(700), new PdfSharp.Pdf.PdfReal(300), new PdfSharp.Pdf.PdfReal(720));
-        doc.Internals.AddObject(field);
-        field.Elements["/P"] = doc.Pages[0].Reference;
-        doc.Pages[0].Elements["/Annots"] = new PdfSharp.Pdf.PdfArray(doc, field.Reference!);
+        PdfSharp.Pdf.PdfItem Field(string type, string name, double y)
+        {
+            var field = new PdfSharp.Pdf.PdfDictionary(doc);
+            field.Elements["/Type"] = new PdfSharp.Pdf.PdfName("/Annot");
+            field.Elements["/Subtype"] = new PdfSharp.Pdf.PdfName("/Widget");
+            field.Elements["/FT"] = new PdfSharp.Pdf.PdfName(type);
+            field.Elements["/T"] = new PdfSharp.Pdf.PdfString(name);
+            field.Elements["/V"] = new PdfSharp.Pdf.PdfString(type == "/Ch" ? "no" : "");
+            field.Elements["/DA"] = new PdfSharp.Pdf.PdfString("/Helv 12 Tf 0 g");
+            field.Elements["/Rect"] = new PdfSharp.Pdf.PdfArray(doc, new PdfSharp.Pdf.PdfReal(72), new PdfSharp.Pdf.PdfReal(y), new PdfSharp.Pdf.PdfReal(300), new PdfSharp.Pdf.PdfReal(y + 20));
+            if (type == "/Ch")
+                field.Elements["/Opt"] = new PdfSharp.Pdf.PdfArray(doc,
+                    new PdfSharp.Pdf.PdfArray(doc, new PdfSharp.Pdf.PdfString("se"), new PdfSharp.Pdf.PdfString("Sverige")),
+                    new PdfSharp.Pdf.PdfArray(doc, new PdfSharp.Pdf.PdfString("no"), new PdfSharp.Pdf.PdfString("Norge")));
+            doc.Internals.AddObject(field);
+            field.Elements["/P"] = doc.Pages[0].Reference;
+            return field.Reference!;
+        }
+        var fields = new[] { Field("/Tx", "namn", 700), Field("/Ch", "land", 650) };
+        doc.Pages[0].Elements["/Annots"] = new PdfSharp.Pdf.PdfArray(doc, fields);
         var form = new PdfSharp.Pdf.PdfDictionary(doc);
-        form.Elements["/Fields"] = new PdfSharp.Pdf.PdfArray(doc, field.Reference!);
+        form.Elements["/Fields"] = new PdfSharp.Pdf.PdfArray(doc, fields);
         doc.Internals.Catalog.Elements["/AcroForm"] = form;
         var ms = new MemoryStream();
         doc.Save(ms);

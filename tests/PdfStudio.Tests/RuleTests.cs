@@ -33,6 +33,14 @@ public class RuleTests
     }
 
     [Fact]
+    public void WrapKeepsLongFirstWordsAndEmojiInsideTheBox()
+    {
+        var lines = PdfStudio.Core.Writing.Helvetica.Wrap("Överlångaordet och mer 😀", 12, 60);
+        Assert.True(lines.Count > 2);
+        Assert.All(lines, l => Assert.True(PdfStudio.Core.Writing.Helvetica.Width(l, 12) <= 60, l));
+    }
+
+    [Fact]
     public void RedactionTextIsReadableOnItsFill()
     {
         Assert.Equal(new Rgb(1, 1, 1), Redaction.TextColorFor(Rgb.Black));

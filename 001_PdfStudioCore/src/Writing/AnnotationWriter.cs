@@ -141,7 +141,7 @@ public static class AnnotationWriter
         // The outline is the fill colour scaled to 60%, e.g. (1, 0.8, 0) becomes (0.6, 0.48, 0).
         var cb = new ContentBuilder().Save().Fill(c).Stroke(new Rgb(c.R * 0.6, c.G * 0.6, c.B * 0.6)).LineWidth(1.0);
         RoundedRect(cb, 1, h * 0.22, w - 2, h * 0.76, 3);
-        cb.FillPath();
+        cb.Raw("B");
         // speech bubble tail
         cb.MoveTo(w * 0.25, h * 0.24).LineTo(w * 0.22, 1).LineTo(w * 0.48, h * 0.24).Close().FillPath();
         // lines icon

@@ -131,7 +131,7 @@ public static class Forms
             var opts = new List<string>();
             if (Pdf.Deref(dict.Elements["/Opt"]) is PdfArray optArr)
                 foreach (var o in optArr.Elements)
-                    opts.Add(Pdf.Deref(o) is PdfArray pair && pair.Elements.Count > 1 ? ValueOf(pair.Elements[1]) : ValueOf(o));
+                    opts.Add(Pdf.Deref(o) is PdfArray pair && pair.Elements.Count > 0 ? ValueOf(pair.Elements[0]) : ValueOf(o));
             // Default appearance: field first, then the first widget.
             var da = System.Text.RegularExpressions.Regex.Match(
                 Pdf.Str(dict.Elements["/DA"]) ?? Pdf.Str(widgets[0].Elements["/DA"]) ?? "", @"([\d.]+)\s+Tf");

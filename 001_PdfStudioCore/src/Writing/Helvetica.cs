@@ -30,8 +30,9 @@ public static class Helvetica
     public static double CharWidth(char ch)
     {
         if (ch is >= (char)32 and <= (char)126) return Ascii[ch - 32];
-        // Decomposition leaves the base letter first, so accented letters take its width.
-        char folded = ch.ToString().Normalize(NormalizationForm.FormD)[0]; // "é" -> "e"
+        // Decomposition leaves the base letter first, so accented letters take its width. A lone
+        // surrogate half cannot be normalized and is measured like the '?' that Sanitize makes of it.
+        char folded = char.IsSurrogate(ch) ? '?' : ch.ToString().Normalize(NormalizationForm.FormD)[0]; // "é" -> "e"
         if (folded is >= (char)32 and <= (char)126) return Ascii[folded - 32];
         // Non-ASCII, non-decomposable characters fall back to 556 unless listed.
         return ch switch { '–' => 556, '—' => 1000, '‘' or '’' => 222, '“' or '”' => 333, '€' => 556, _ => 556 };
@@ -105,11 +106,10 @@ public static class Helvetica
                 // Whitespace runs are appended as-is so internal spacing survives.
                 if (chunkRaw.Length == 0) continue;
                 string candidate = line + chunkRaw;
-                // A line is broken only when non-empty, so a single over-wide first chunk is never
-                // broken here.
-                if (line.Length > 0 && Width(candidate.TrimEnd(), size) > maxWidth)
+                // A non-empty line is ended here; an over-wide first chunk is only broken below.
+                if (Width(candidate.TrimEnd(), size) > maxWidth)
                 {
-                    lines.Add(line.TrimEnd());
+                    if (line.Length > 0) lines.Add(line.TrimEnd());
                     // Leading whitespace is dropped from the first chunk of a wrapped line.
                     line = chunkRaw.TrimStart();
                     // Break pathological long words by character.

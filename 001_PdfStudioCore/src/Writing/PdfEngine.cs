@@ -122,9 +122,9 @@ public static class PdfEngine
                 }
                 else keep.Add(raw);
             }
-            // The array is rebuilt only when something was lifted out; otherwise the page is left
-            // as it was.
-            if (removed.Count > 0)
+            // The array is rebuilt only when something was lifted out (direct annotations included,
+            // which leave no object number in removed); otherwise the page is left as it was.
+            if (keep.Count < arr.Elements.Count)
             {
                 var pruned = keep.Where(it =>
                 {
@@ -158,11 +158,11 @@ public static class PdfEngine
         var doc = Open(bytes);
         var s = doc.SecuritySettings;
         s.UserPassword = p.UserPassword ?? "";
-        // Owner password, in order: the given owner password, then the user password, then 32
-        // random hex characters. With no user password, anyone can open the file, while the
-        // restrictions stay tied to an unknown owner password.
+        // Owner password, in order: the given owner password, then the user password when nothing
+        // is restricted, then 32 random hex characters. Any restrictions stay tied to an unknown
+        // owner password, so neither an open file nor the user password lifts them.
         s.OwnerPassword = !string.IsNullOrEmpty(p.OwnerPassword) ? p.OwnerPassword!
-            : (!string.IsNullOrEmpty(p.UserPassword) ? p.UserPassword!
+            : (!string.IsNullOrEmpty(p.UserPassword) && p.AllowPrint && p.AllowCopy && p.AllowEdit ? p.UserPassword!
             : Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)));
         s.PermitPrint = p.AllowPrint;
         s.PermitFullQualityPrint = p.AllowPrint;
