@@ -96,8 +96,10 @@ public partial class App : System.Windows.Application
                 pipe.Connect(3000);
                 // With no arguments, "--show" is sent. It starts with "--", so the receiver finds
                 // no paths and no "--background", and just brings the window up. Arguments are
-                // newline-joined to match the receiver's split.
-                var payload = Encoding.UTF8.GetBytes(string.Join("\n", args.Length > 0 ? args : ["--show"]));
+                // newline-joined to match the receiver's split; paths are made full here, since the
+                // receiver would resolve them against its own working folder.
+                var payload = Encoding.UTF8.GetBytes(string.Join("\n", args.Length > 0
+                    ? args.Select(a => a.StartsWith("--") ? a : Path.GetFullPath(a)) : ["--show"]));
                 pipe.Write(payload);
             }
             catch { /* the other instance may already be closing; nothing to do */ }

@@ -202,10 +202,14 @@ public partial class MainWindow : Window
         if (status.Installed && !status.OtherPort)
         {
             printerStatus.Text = "Skrivaren PdfStudio är installerad.";
-            printerButtons.Children.Add(Ui.Button("Ta bort skrivaren", () =>
+            printerButtons.Children.Add(Ui.Button("Ta bort skrivaren", async () =>
             {
                 printerStatus.Text = "Väntar på Windows (godkänn i dialogrutan)…";
-                var r = PrinterSetup.Uninstall();
+                // The system dialog is waited for off the UI thread, so the text shows and the
+                // window stays responsive; the buttons wait with it.
+                printerButtons.IsEnabled = false;
+                var r = await Task.Run(PrinterSetup.Uninstall);
+                printerButtons.IsEnabled = true;
                 if (r.Ok)
                 {
                     App.Current.SetPrinterAgent(false);
@@ -224,10 +228,12 @@ public partial class MainWindow : Window
         printerStatus.Text = status.Installed
             ? "Skrivaren är installerad för en annan användare. Installera om den för att använda den här."
             : "Skrivaren PdfStudio är inte installerad.";
-        printerButtons.Children.Add(Ui.Button("Installera skrivaren…", () =>
+        printerButtons.Children.Add(Ui.Button("Installera skrivaren…", async () =>
         {
             printerStatus.Text = "Väntar på Windows (godkänn i dialogrutan)…";
-            var r = PrinterSetup.Install();
+            printerButtons.IsEnabled = false;
+            var r = await Task.Run(PrinterSetup.Install);
+            printerButtons.IsEnabled = true;
             if (r.Ok)
             {
                 App.Current.SetPrinterAgent(true);

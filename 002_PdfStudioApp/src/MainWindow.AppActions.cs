@@ -291,9 +291,9 @@ public partial class MainWindow
         var files = PickFiles("PDF-dokument (*.pdf)|*.pdf", title);
         if (files.Length == 0) return;
         await OpenPathsAsync(new[] { files[0] });
-        // The follow-up runs only if opening produced an active session. If opening failed, it is
-        // skipped.
-        if (S != null) await then();
+        // The follow-up runs only if the active session is the picked file, newly opened or brought
+        // forward. If opening failed, it is skipped, even with another document open.
+        if (S?.FilePath is { } open && string.Equals(Path.GetFullPath(open), Path.GetFullPath(files[0]), StringComparison.OrdinalIgnoreCase)) await then();
     }
 
     /// <summary>Startvyns ”Signera dokument”: välj sedan en PDF och placera signaturen.</summary>
@@ -369,13 +369,21 @@ public partial class MainWindow
             if (choice == "cancel") return;
             if (choice == "compress")
             {
-                using (_feedback.Busy("Komprimerar…"))
+                try
                 {
-                    // Compression works on bytes without protection, and protection is re-applied
-                    // to the smaller result, as in CompressDialogAsync.
-                    var plain = await Task.Run(() => s.BuildBytes());
-                    var small = await Task.Run(() => Compressor.Compress(plain, CompressOptions.Small, WpfImageCodec.Instance));
-                    toSend = s.Protection != null ? PdfEngine.Protect(small.Bytes, s.Protection) : small.Bytes;
+                    using (_feedback.Busy("Komprimerar…"))
+                    {
+                        // Compression works on bytes without protection, and protection is re-applied
+                        // to the smaller result, as in CompressDialogAsync.
+                        var plain = await Task.Run(() => s.BuildBytes());
+                        var small = await Task.Run(() => Compressor.Compress(plain, CompressOptions.Small, WpfImageCodec.Instance));
+                        toSend = s.Protection != null ? PdfEngine.Protect(small.Bytes, s.Protection) : small.Bytes;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _feedback.Toast("Det gick inte: " + ex.Message, ToastKind.Error);
+                    return;
                 }
             }
         }

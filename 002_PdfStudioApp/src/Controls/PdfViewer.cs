@@ -1092,8 +1092,8 @@ public sealed class PdfViewer : ScrollViewer
         if (tool == Tool.Hand) { StartPan(e); return; }
 
         // Moving/resizing an existing annotation (works under Select; redactions can
-        // also be grabbed with the area redaction tool).
-        string? handle = tool == Tool.Select ? HitHandle(v, p) : null;
+        // also be grabbed with the area redaction tool). A read-only session only selects.
+        string? handle = tool == Tool.Select && !_s.ReadOnly ? HitHandle(v, p) : null;
         if (handle != null)
         {
             // HitHandle only returns a handle for the selected annotation on this page, so First
@@ -1108,7 +1108,7 @@ public sealed class PdfViewer : ScrollViewer
         if (hit != null && (tool == Tool.Select || hit.Type == AnnotType.Redact))
         {
             SelectAnnot(hit.Id);
-            if (IsMovable(hit))
+            if (IsMovable(hit) && !_s.ReadOnly)
                 BeginAnnotDrag(v, p, hit, Drag.Move, null);
             else if (hit.Type == AnnotType.Note)
                 OpenNotePopup(hit.Id);
@@ -1707,7 +1707,7 @@ public sealed class PdfViewer : ScrollViewer
 
     public void DeleteSelected()
     {
-        if (_s == null) return;
+        if (_s == null || _s.ReadOnly) return;
         string? id = _s.SelectedAnnotId;
         if (id == null) return;
         _s.SelectedAnnotId = null;

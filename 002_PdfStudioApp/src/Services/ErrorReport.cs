@@ -35,9 +35,8 @@ public static class ErrorReport
         try
         {
             Directory.CreateDirectory(LogDir);
-            // Names have one-second resolution, so two errors in the same second write to the same
-            // file and the later one overwrites the earlier.
-            string path = Path.Combine(LogDir, $"fel-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
+            // Names carry milliseconds, so two errors in the same second get files of their own.
+            string path = Path.Combine(LogDir, $"fel-{DateTime.Now:yyyyMMdd-HHmmss-fff}.txt");
             File.WriteAllText(path, $"Tid: {DateTime.Now:yyyy-MM-dd HH:mm:ss}\nVar: {where}\n{SystemInfo()}\n{e}\n", Encoding.UTF8);
 
             // Log names embed a zero-padded timestamp, so ordering by name descending is newest
