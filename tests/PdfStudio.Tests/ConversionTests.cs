@@ -2,6 +2,8 @@ using PdfStudio.Core.Services;
 
 namespace PdfStudio.Tests;
 
+/// <summary>LibreOffice keeps its profile in the data folder, which <see cref="ServiceTests"/> points elsewhere and deletes.</summary>
+[Collection("environment")]
 public class ConversionTests
 {
     [Theory]
