@@ -10,7 +10,7 @@ public sealed class DocumentSession : IDisposable
     public string Id { get; } = Ids.New("doc");
     public string? FilePath { get; set; }
     public string Name { get; set; }
-    public string? SuggestedPath { get; set; }      // #47 where Save should write (a .pdf copy for non-PDF imports)
+    public string? SuggestedPath { get; set; }      // where Save should write (a .pdf copy for non-PDF imports)
     public bool ReadOnly { get; private set; }
     public bool HasSignatures { get; private set; }
     public bool Dirty { get; set; }
@@ -30,7 +30,7 @@ public sealed class DocumentSession : IDisposable
         get => _protection;
         set { _protection = value; _protectionChanged = true; }
     }
-    /// <summary>#51 — the form fields parsed from the current primary bytes (cached by identity, matching
+    /// <summary>The form fields parsed from the current primary bytes (cached by identity, matching
     /// what <see cref="PdfEngine.Export(ExportInput)"/> reads, so widget order and values line up).</summary>
     private (string Primary, List<FormField> Fields)? _fields;
     /// <summary>The document's form fields: <see cref="Forms.Read"/> on the current primary bytes,
@@ -46,15 +46,15 @@ public sealed class DocumentSession : IDisposable
             {
                 List<FormField> fields;
                 try { fields = ReadOnly ? [] : Forms.Read(Sources[Primary].Bytes); }
-                catch { fields = []; }    // #51 bad /Fields array on a foreign PDF degrades to "no form"
+                catch { fields = []; }    // a bad /Fields array on a foreign PDF degrades to "no form"
                 _fields = (Primary, fields);
             }
-            return _fields.Value.Item2;
+            return _fields.Value.Fields;
         }
     }
     /// <summary>A field's current value: the user's entry if any, else its as-loaded value.</summary>
     public string FieldValue(FormField f) => FieldValues.TryGetValue(f.Name, out var v) ? v : f.Value;
-    /// <summary>#51 — sets a form field's value (recorded, undoable, persisted at save). Checkbox-style
+    /// <summary>Sets a form field's value (recorded, undoable, persisted at save). Checkbox-style
     /// fields take "On" or ""; an unchanged value or a read-only field is a no-op.</summary>
     public void SetFieldValue(string name, string value)
     {
@@ -64,7 +64,7 @@ public sealed class DocumentSession : IDisposable
         if (field == null || field.ReadOnly || FieldValue(field) == value) return;
         Commit(ChangeKind.Annots, () => FieldValues[name] = value);
     }
-    /// <summary>#51 — the page a widget lives on (primary-source pages only; appended/saved imports
+    /// <summary>The page a widget lives on (primary-source pages only; appended/saved imports
     /// have no importable fields).</summary>
     public PageEntry? PageForWidget(FieldWidget w)
         => Pages.FirstOrDefault(p => p.Src == Primary && p.Index == w.PageIndex);
@@ -72,13 +72,13 @@ public sealed class DocumentSession : IDisposable
     private bool _protectionChanged;
     private bool _sourcesChanged;   // a source's bytes were replaced (OCR text layer)
 
-    /// <summary>#102 — true when the document is in its as-loaded state (no page-structure or
+    /// <summary>True when the document is in its as-loaded state (no page-structure or
     /// field-value edits, no OCR stamp). Saving such a document has nothing to write: the original
     /// bytes already reflect it, bit for bit, encryption included.</summary>
     public bool Pristine => _undo.Count == 0 && _redo.Count == 0 && !_sourcesChanged && !_protectionChanged
                             && OriginalBytes.Length > 0;
 
-    /// <summary>#102 — the bytes to write on Save: the untouched original when the document is
+    /// <summary>The bytes to write on Save: the untouched original when the document is
     /// Pristine (saving a PDF must not silently neuter its signatures), otherwise the rebuild.</summary>
     public byte[] BuildBytesForSave()
     {
@@ -86,7 +86,7 @@ public sealed class DocumentSession : IDisposable
         // bit-identical; any history entry, OCR stamp or protection change forces a rebuild.
         if (Pristine) return OriginalBytes;
         var b = BuildBytes(true);
-        // #32 — apply encryption to a generated copy immediately before writing.
+        // Apply encryption to a generated copy immediately before writing.
         // Protect changes byte length, so every caller must use this returned array.
         return Protection is { } p && !ReadOnly ? PdfEngine.Protect(b, p) : b;
     }
@@ -104,7 +104,7 @@ public sealed class DocumentSession : IDisposable
         // The password is passed again only for a read-only load, where d.Bytes are still the
         // encrypted original; otherwise d.Bytes are already decrypted.
         var pdf = PdfiumDocument.Open(d.Bytes, d.ReadOnly ? password : null);
-        // #32 — an encrypted open that wasn't refused is one generated from a decrypted rebuild with
+        // An encrypted open that wasn't refused is one generated from a decrypted rebuild with
         // the original user password. Carry that exact encryption into the first supported save
         // without counting it as a change.
         if (d.WasEncrypted && !d.ReadOnly) doc._protection = new Protection { UserPassword = password };
@@ -125,7 +125,7 @@ public sealed class DocumentSession : IDisposable
         return key;
     }
 
-    /// <summary>#28 — append a document as a new source; the caller is expected to be inside
+    /// <summary>Append a document as a new source; the caller is expected to be inside
     /// a <see cref="Commit"/> and to hold a precise summary. Returns the new pages + imported annots.</summary>
     public (List<PageEntry> Pages, List<Annot> Annots) AddSource(byte[] bytes, string name)
     {
@@ -164,7 +164,7 @@ public sealed class DocumentSession : IDisposable
             || s.Pages.Zip(Pages).Any(t => t.First.Id != t.Second.Id || t.First.Rotation != t.Second.Rotation || t.First.Src != t.Second.Src);
         // Snapshot lists are adopted directly, not copied; TakeSnap cloned them, and the current
         // state was pushed to the other stack first.
-        Pages = s.Pages; Annots = s.Annots; Primary = s.Primary; Redacted = s.Redacted; RedactionLog = s.Log; Decorations = s.Decorations; FieldValues = s.FieldValues; // #58
+        Pages = s.Pages; Annots = s.Annots; Primary = s.Primary; Redacted = s.Redacted; RedactionLog = s.Log; Decorations = s.Decorations; FieldValues = s.FieldValues;
         // Selections pointing at items that no longer exist after the restore are cleared so the
         // UI never holds a dangling id.
         if (SelectedAnnotId != null && Annots.All(a => a.Id != SelectedAnnotId)) SelectedAnnotId = null;
@@ -360,7 +360,7 @@ public sealed class DocumentSession : IDisposable
     {
         public required (List<PageEntry> Pages, List<Annot> Annots) Fresh { get; init; }
         public int PageCount { get; init; }
-        public List<RedactionLogEntry> Log { get; init; } = new();  // #57 — what every applied redaction covered
+        public List<RedactionLogEntry> Log { get; init; } = new();  // what every applied redaction covered
     }
 
     /// <summary>Redact without touching pages, annotations or history. Rasterizes each
@@ -378,7 +378,7 @@ public sealed class DocumentSession : IDisposable
         // themselves.
         var bytes = BuildBytes(includeRedactMarks: false);
         var pages = new List<RasterPage>();
-        var log = new List<RedactionLogEntry>();                          // #57 — filled in after each raster, before the source vanishes
+        var log = new List<RedactionLogEntry>();                          // filled in after each raster, before the source vanishes
         var ts = DateTime.Now;
         using (var pdf = PdfiumDocument.Open(bytes))
         {
@@ -408,7 +408,7 @@ public sealed class DocumentSession : IDisposable
                     var fill = mark.Fill ?? Rgb.Black;
                     // Each box grows by 0.75 pt on every side so anti-aliased glyph edges and
                     // pixel rounding leave no readable sliver at the border.
-                    var rects = mark.Quads.Select(q => q.Bounds.Expand(0.75)).ToList();  //#35 swallow rounding slivers
+                    var rects = mark.Quads.Select(q => q.Bounds.Expand(0.75)).ToList();  // swallow rounding slivers
                     foreach (var r in rects) FillRect(bgra, w, h, toPx, r, fill);
                     redactRects.AddRange(rects);
                     if (!string.IsNullOrWhiteSpace(mark.OverlayText) && rects.Count > 0)
@@ -466,7 +466,7 @@ public sealed class DocumentSession : IDisposable
             // The log is appended, not replaced, so repeated redaction passes keep earlier
             // entries, and Undo restores the previous log from the snapshot.
             RedactionLog = [.. RedactionLog, .. result.Log];
-            FieldValues = new();    // #51 — field values were consumed into the (flattened) redaction render
+            FieldValues = new();    // field values were consumed into the (flattened) redaction render
             SelectedAnnotId = null;
             SelectedPages.Clear();
         });
@@ -547,7 +547,7 @@ public sealed class DocumentSession : IDisposable
                 double dx = n.OriginX - c.OriginX, dy = n.OriginY - c.OriginY;
                 // Perpendicular offset of the next origin from the first glyph's baseline; more
                 // than 30% of the glyph height (minimum 1 pt) starts a new line.
-                double proj = -dx * Math.Sin((double)c.Angle) + dy * Math.Cos((double)c.Angle);
+                double proj = -dx * Math.Sin(c.Angle) + dy * Math.Cos(c.Angle);
                 if (Math.Abs(proj) > Math.Max(1, c.Box.Height * 0.3)) break;
                 j++;
             }
@@ -569,7 +569,7 @@ public sealed class DocumentSession : IDisposable
         }
 
         var first = run[0]; var last = run[^1];
-        var rad = (double)first.Angle;
+        var rad = first.Angle;
         double cos = Math.Cos(rad), sin = Math.Sin(rad);
         // run length along the text direction (to the end of the last glyph)
         double lenAlong = 0;

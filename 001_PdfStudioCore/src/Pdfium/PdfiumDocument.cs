@@ -69,7 +69,7 @@ public sealed class PageText(IReadOnlyList<PdfChar> chars) {
             // tiny text).
             var sameBand = run != null && prev != null
                 && Math.Abs(prev.Value.Angle - c.Angle) < 0.01
-                && VerticalOverlap(run.Value, c.Box, c.Angle) > Math.Min(run.Value.Height, c.Box.Height) * 0.5
+                && OverlapAcrossLine(run.Value, c.Box, c.Angle) > Math.Min(run.Value.Height, c.Box.Height) * 0.5
                 && c.Box.X1 - run.Value.X2 < Math.Max(c.FontSize, 4) * 1.5;
             // prev tracks the last merged char only for its angle; the overlap test uses the whole
             // run.
@@ -85,7 +85,7 @@ public sealed class PageText(IReadOnlyList<PdfChar> chars) {
     }
 
     /// <summary>Överlappet mellan två rutor tvärs över textraden som vinkeln (radianer) anger.</summary>
-    private static double VerticalOverlap(PdfRect a, PdfRect b, double angle) {
+    private static double OverlapAcrossLine(PdfRect a, PdfRect b, double angle) {
         // Rotated text, whose lines run vertically, is measured across x, so it merges too; a line
         // below a run never merges with it just because it lies under it.
         var vertical = Math.Min(a.Y2, b.Y2) - Math.Max(a.Y1, b.Y1);

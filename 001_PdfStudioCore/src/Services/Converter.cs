@@ -94,7 +94,7 @@ public static class Converter
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static void WordFromPdf(string pdf, string docx)
     {
-        dynamic word = CreateCom("Word.Application")!;
+        dynamic word = CreateCom("Word.Application");
         try
         {
             word.Visible = false;
@@ -318,7 +318,7 @@ public static class Converter
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static void WordToPdf(string input, string output, bool pdfA = false)
     {
-        dynamic word = CreateCom("Word.Application")!;
+        dynamic word = CreateCom("Word.Application");
         try
         {
             word.Visible = false;
@@ -362,7 +362,7 @@ public static class Converter
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static void ExcelToPdf(string input, string output)
     {
-        dynamic excel = CreateCom("Excel.Application")!;
+        dynamic excel = CreateCom("Excel.Application");
         try
         {
             excel.Visible = false;
@@ -390,7 +390,7 @@ public static class Converter
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static void PowerPointToPdf(string input, string output)
     {
-        dynamic ppt = CreateCom("PowerPoint.Application")!;
+        dynamic ppt = CreateCom("PowerPoint.Application");
         try
         {
 #pragma warning disable CA1416

@@ -185,7 +185,7 @@ public static class AnnotationWriter
         double pad = 2.0 + a.Border;
         // The wrap width is floored at 4 so a box narrower than its padding still wraps without a
         // zero or negative width.
-        var words = Helvetica.Wrap(Helvetica.Sanitize(a.Contents ?? ""), a.FontSize, Math.Max(4, w - pad * 2));
+        var lines = Helvetica.Wrap(Helvetica.Sanitize(a.Contents ?? ""), a.FontSize, Math.Max(4, w - pad * 2));
         // 1.2× font size is the line spacing and 0.718× is the Helvetica cap height, so the first
         // baseline sits just one cap height below the top padding.
         double lead = a.FontSize * 1.2, asc = a.FontSize * 0.718;
@@ -198,7 +198,7 @@ public static class AnnotationWriter
         cb.Rect(0, 0, w, h).Raw("W n"); // clip text to the box
         cb.Raw("BT").Fill(a.Color).Raw("/Helv " + ContentBuilder.N(a.FontSize) + " Tf");
         double y = h - pad - asc;
-        foreach (var line in words)
+        foreach (var line in lines)
         {
             // Empty lines emit no text but still move y down by one leading, so blank lines keep
             // their spacing.

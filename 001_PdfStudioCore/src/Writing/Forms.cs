@@ -22,7 +22,7 @@ public static class Forms
     {
         // No /AcroForm or no /Fields array yields nothing, so a form-less document reads as an
         // empty list and Apply only sets nothing.
-        if (Pdf.Deref(((PdfDictionary)doc.Internals.Catalog).Elements["/AcroForm"]) is not PdfDictionary acro
+        if (Pdf.Deref(doc.Internals.Catalog.Elements["/AcroForm"]) is not PdfDictionary acro
             || Pdf.Deref(acro.Elements["/Fields"]) is not PdfArray roots) yield break;
         var stack = new Stack<(PdfDictionary Dict, string Name, string Type, int Flags)>();
         // Roots are pushed in reverse so the stack pops them in document order, keeping the UI
@@ -196,7 +196,7 @@ public static class Forms
             }
         }
         // Set so viewers may regenerate appearances too, not relying only on the drawn streams.
-        if (Pdf.Deref(((PdfDictionary)doc.Internals.Catalog).Elements["/AcroForm"]) is PdfDictionary acro)
+        if (Pdf.Deref(doc.Internals.Catalog.Elements["/AcroForm"]) is PdfDictionary acro)
             acro.Elements["/NeedAppearances"] = new PdfBoolean(true);
     }
 

@@ -455,7 +455,7 @@ public static class PdfEngine
             for (var i = 0; i < input.Pages.Count; i++)
             {
                 var pe = input.Pages[i];
-                PdfPage out_;
+                PdfPage outPage;
                 // Only the first request for a primary page moves the page itself. A later
                 // duplicate falls through to the import branch and gets a copy from the source
                 // bytes, which are opened again in Import mode.
@@ -468,7 +468,7 @@ public static class PdfEngine
                     // After removal, the output already holds pages 0..i-1 in their final order,
                     // so moving the page to slot i keeps that order true for the next step.
                     if (at != i) doc.Pages.MovePage(at, i);
-                    out_ = pd;
+                    outPage = pd;
                 }
                 else
                 {
@@ -481,10 +481,10 @@ public static class PdfEngine
                     // Insert copies the page from the import document into doc and returns the new
                     // page. Its rotation is taken from the source page, so the requested turn
                     // below adds to what the page already had.
-                    out_ = doc.Pages.Insert(i, srcPage);
-                    rot[out_] = NormalizeRotation(srcPage);
+                    outPage = doc.Pages.Insert(i, srcPage);
+                    rot[outPage] = NormalizeRotation(srcPage);
                 }
-                pageFor[pe.Id] = out_;
+                pageFor[pe.Id] = outPage;
             }
         }
 
@@ -541,7 +541,7 @@ public static class PdfEngine
         var page = doc.Pages[pageIndex];
         // The content is wrapped in the display-to-user transform below, so rotated
         // pages come out right way up for every text lookup tool (selection included).
-        var (m, db, dh) = DisplayToUser(page);
+        var (m, _, dh) = DisplayToUser(page);
 
         var ops = new ContentBuilder()
             .Save()
@@ -1028,10 +1028,10 @@ public static class PdfEngine
             var imgW = wPt; var imgH = hPt; var imgX = 0.0; var imgY = 0.0;
             if (fitA4)
             {
-                var bigRoomy = wPt > hPt;
+                var landscape = wPt > hPt;
                 // A4 in points; wider-than-tall images get a landscape page.
-                pageW = wPt > hPt ? 841.89 : 595.28;
-                pageH = bigRoomy ? 595.28 : 841.89;
+                pageW = landscape ? 841.89 : 595.28;
+                pageH = landscape ? 595.28 : 841.89;
                 const double margin = 28;
                 // The image is scaled to fit inside 28-point margins and never enlarged.
                 // Continuing the example: min(539.28 / 750, 785.89 / 1125, 1) ≈ 0.699, so the
