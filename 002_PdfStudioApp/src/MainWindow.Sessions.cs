@@ -240,7 +240,7 @@ public partial class MainWindow
             AddZoomMenuItem(menu, $"{percent} %", () => _viewer.SetZoom(percent / 100.0));
         menu.Items.Add(new Separator());
         AddZoomMenuItem(menu, "Anpassa till bredd", Viewer_FitWidth);
-        AddZoomMenuItem(menu, "Anpassa till sida", Viewer_for_organizer_FitPage);
+        AddZoomMenuItem(menu, "Anpassa till sida", Viewer_FitPage);
         menu.IsOpen = true;
     }
 

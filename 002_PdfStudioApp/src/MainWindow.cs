@@ -54,7 +54,7 @@ public partial class MainWindow : Window
     readonly Dictionary<DocumentSession, int> _pageOf = []; // last viewed page per document
     bool _restoring;
     bool _fullscreen;
-    (WindowState, WindowStyle, ResizeMode)? _beforeFullscreen;
+    (WindowState State, WindowStyle Style, ResizeMode Resize)? _beforeFullscreen;
 
     // ---------------------------------------------------------------------
     // File dialogs

@@ -1,388 +1,474 @@
-using Microsoft.Win32;
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
 using PdfStudio.App.Controls;
 using PdfStudio.App.Dialogs;
 using PdfStudio.App.Panels;
 using PdfStudio.App.Services;
 using PdfStudio.Core;
-using PdfStudio.Core.Pdfium;
-using PdfStudio.Core.Writing;
-using System.IO;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using Point = System.Windows.Point;
-using Vector = System.Windows.Vector;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
-using Encoding = System.Text.Encoding;
-using Path = System.IO.Path;
+using PdfStudio.Core.Services;
+using static PdfStudio.App.Controls.Icons;
 
 namespace PdfStudio.App;
 
 public partial class MainWindow : Window
 {
-    #region Self test
+    private Settings Settings => App.Current.Settings;
 
-    /// <summary>Runs the user interface through its paces with real files and writes screenshots
-    /// and a log to the output folder. Used to verify the application end to end.</summary>
-    internal async Task<int> RunSelfTestAsync(string outDir, string fixture)
+    private DocumentSession? S => _active;
+
+    internal void ShowReportProblem()
     {
-        Directory.CreateDirectory(outDir);
-        // Fixed Swedish culture regardless of what locale the test machine has.
-        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("sv-SE");
-        // The expected strings in the checks below are Swedish, so a machine locale must not
-        // change which texts are produced or how numbers are formatted.
-        System.Globalization.CultureInfo.CurrentUICulture = new System.Globalization.CultureInfo("sv-SE");
-        var log = new List<string>();
-        int failed = 0;
-      // The try ends before the close test, so an exception thrown by one step is logged as a
-      // single failure and the close test, error count and log file still run.
-      try
-      {
-
-        // Each icon name is looked up once so that a missing or broken icon throws here, caught
-        // below as a failed run; reaching the next line means all fourteen were found.
-        foreach (string icon in new[] { "open", "save", "print", "redact", "redactText", "searchRedact", "rect", "settings", "more", "combine", "image", "info", "sidebar", "fitPage" })
-            Icons.Get(icon);
-        Check("icons", true, "");
-
-        // The dialog focus search must find the one text box even when it sits inside a grid.
-        var focusTest = new Grid();
-        focusTest.ColumnDefinitions.Add(new());
-        focusTest.RowDefinitions.Add(new());
-        var onlyBox = new TextBox();
-        Grid.SetColumn(onlyBox, 0);
-        focusTest.Children.Add(onlyBox);
-        // The first grid in the stack panel has no text box, so the search must look past it and
-        // down into the second grid's children.
-        Check("dialog focus search handles grids", Dialog.FindFirstInput(new StackPanel { Children = { new Grid { ColumnDefinitions = { new() } }, focusTest } }) == onlyBox, "");
-
-        Width = 1440; Height = 900;
-        await Wait(800);
-
-        // ------- Home screen -------
-        Shot("01-home");
-        Check("home screen", _home.Visibility == Visibility.Visible, "");
-        // Checks both exact phrases and one with a number in it ("Sida 3 av 7" to "Page 3 of 7"),
-        // and that leading spaces are kept; the result of the numbered phrase is logged as detail.
-        Check("english texts", Loc.TranslateForTest("Spara") == "Save" && Loc.TranslateForTest("Sida 3 av 7") == "Page 3 of 7"
-            && Loc.TranslateForTest("Kunde inte spara: disk full") == "Could not save: disk full"
-            && Loc.TranslateForTest("  Textstorlek") == "  Text size", Loc.TranslateForTest("Sida 3 av 7"));
-        if (Loc.IsEnglish)
+        var detail = new TextBox
         {
-            var homeText = _home.FindVisualChildren<TextBlock>().Select(t => t.Text).ToList();
-            Check("home screen in English", homeText.Contains("Welcome to PdfStudio") && homeText.Contains("Open PDF")
-                && !homeText.Contains("Öppna PDF"), string.Join(" | ", homeText.Take(12)));
-        }
-        await OpenPathsAsync([fixture]);
-        await Wait(1500);
-        // The fixture is expected to have exactly two pages; later steps use page index 1 and a
-        // page range of "2".
-        Check("document opened", S is { Pages.Count: 2 }, $"pages={S?.Pages.Count}");
-        Shot("02-viewer");
-
-        // ------- Comment: annotations -------
-        var s = S;
-        SetMode(Mode.Comment);
-        var hit = s.Search(t => Patterns.FindText(t, "Bakgrund"))[0];
-        var p1 = s.Pages[0].Id;
-        s.Commit(ChangeKind.Annots, () => AddTestAnnotations(s, p1, hit));
-        var sigImg = SignatureDialog.FromText("Test Testsson", SignatureDialog.AvailableScriptFonts()[0], System.Windows.Media.Color.FromRgb(22, 52, 150));
-        Check("signature rendered from text", sigImg is { Width: > 100, Height: > 20 }, $"{sigImg?.Width}x{sigImg?.Height}");
-        _viewer.SetTool(Tool.Arrow);
-        Check("shape tools selectable", _viewer.Tool == Tool.Arrow, "");
-        _viewer.SetTool(Tool.Select);
-        // The footer placeholders are filled per page, so page 2 of 2 yields "Sida 2 av 2" in the
-        // saved text.
-        s.SetDecorations(new Decorations { FooterCenter = "Sida {sida} av {antal}", HeaderLeft = "{filnamn}", WatermarkText = "UTKAST" });
-        _viewer.SelectAnnot(s.Annots[0].Id);
-        await Wait(600);
-        Shot("03-comment");
-
-        // Page numbers and the watermark must survive into the saved document.
-        using (var check = PdfiumDocument.Open(s.BuildBytes(true), null))
+            AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap,
+            Height = 110,
+            VerticalContentAlignment = VerticalAlignment.Top,
+            Padding = new Thickness(8, 6, 8, 6),
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+        };
+        var includeLog = new CheckBox
         {
-            Check("page numbers and watermark in saved file", check.GetText(1).Text.Contains("Sida 2 av 2") && check.GetText(0).Text.Contains("UTKAST"), "");
-        }
-
-        // Eight expected although only four annotations are added above; the rest must come from
-        // the fixture itself.
-        Check("annotations created", s.Annots.Count == 8, "");
-
-        SetMode(Mode.View);
-        // The sidebar tab is kept per session, so it is set back to "pages" after the screenshot
-        // to leave later steps unaffected.
-        _sideTab[s] = "comments";
-        RenderSidebar();
-        await Wait(600);
-        Shot("04-comments");
-        _sideTab[s] = "pages";
-        RenderSidebar();
-
-        // ------- Redact: search for personal data -------
-        SetMode(Mode.Redact);
-        var hits = s.Search(t => Patterns.FindPatterns(t, ["personnummer", "email"]));
-        Check("search & redact finds personal data", hits.Count >= 3, $"hits={hits.Count}");
-        // An index of -1 shows all hits with none of them current.
-        _viewer.SetSearchHits(hits, -1);
-        await Wait(600);
-        Shot("05-redact-search");
-
-        // Redact the search results
-        s.Commit(ChangeKind.Annots, () => s.Annots.AddRange(hits.Select(h => new Annot { PageId = h.PageId, Type = AnnotType.Redact, Author = "Test", Quads = [Quad.FromRect(PdfRect.Union(h.Rects))] })));
-        _viewer.SetSearchHits([], -1);
-
-        // Redact every occurrence of a name, then a whole page
-        int marked = s.MarkAllOccurrences("Anna Andersson", new Rgb(1, 1, 1), "Sekretess", "Test");
-        Check("redact all occurrences", marked >= 2, $"marks={marked}");
-        // "2" is parsed against the page count, so with two pages it marks exactly one page.
-        int pageMarks = s.MarkPagesForRedaction(Redaction.ParsePageRange("2", s.Pages.Count), null, "Sekretess", "Test");
-        Check("redact whole page", pageMarks == 1, "");
-        RenderSubBar();
-        await Wait(600);
-        Shot("06-redact-marks");
-
-        // Apply and verify the text is really gone.
-        bool applied = await ApplyRedactionsAsync(true);
-        await Wait(1500);
-        // After applying, no marks should be left pending and the session should report itself
-        // redacted.
-        Check("redactions applied", applied && s.Redacted && s.RedactionCount == 0, "");
-        Shot("07-redacted");
-
-        var redactedBytes = s.BuildBytes(true);
-        using (var pdf = PdfiumDocument.Open(redactedBytes, null))
+            Content = "Ta med senaste felloggen (innehåller inga dokument)",
+            IsChecked = ErrorReport.LatestLog() is not null,
+            IsEnabled = ErrorReport.LatestLog() is not null
+        };
+        var panel = new StackPanel
         {
-            var all = string.Join("\n", Enumerable.Range(0, pdf.PageCount).Select(i => pdf.GetText(i).Text));
-            // Checks the saved bytes rather than the session, since the text must be gone from the
-            // written file and not only hidden on screen.
-            Check("redacted text removed", !all.Contains("9876") && !all.Contains("example.se") && !all.Contains("Andersson") && !all.Contains("Bertil"), "");
-            Check("redaction labels present", all.Contains("Sekretess") && all.Contains("OSL 26 kap. 1"), "");
-            Check("other text searchable", all.Contains("Bakgrund"), "");
-        }
-
-        File.WriteAllBytes(Path.Combine(outDir, "redacted.pdf"), redactedBytes);
-
-        // ------- Pages: rotate, undo -------
-        SetMode(Mode.Pages);
-        await Wait(1200);
-        Shot("08-pages");
-        // The original rotation is read first so that the check holds for any starting value; (rot
-        // + 90) % 360 wraps 270 to 0.
-        int rot = s.Pages[1].Rotation;
-        s.SelectedPages.Clear(); s.SelectedPages.Add(s.Pages[1].Id);
-        RotatePages(SelectedPages(), 90);
-        Check("rotate page", s.Pages[1].Rotation == (rot + 90) % 360, "");
-        s.Undo();
-        Check("undo", s.Pages[1].Rotation == rot, "");
-
-        // ------- OCR: scanned pages become searchable, without growing the file -------
-        if (OcrService.CreateEngine() is var ocrEngine && ocrEngine is not null)
-        {
-            using (var src = PdfiumDocument.Open(File.ReadAllBytes(fixture), null))
+            Children =
             {
-                var pg = src.GetGeometry(0, 0);
-                // Points are 1/72 inch, so 150 dpi scales an A4 width of 595 points to 1239
-                // pixels.
-                int bw = (int)(pg.Width * 150 / 72.0), bh = (int)(pg.Height * 150 / 72.0);
-                // A plain image-only PDF of the same render serves as the size baseline for the
-                // scan pipeline.
-                var raw = PdfEngine.ImagesToPdf(new[] { (bw, bh, src.Render(0, bw, bh, 0), 150d, 150d) });
-                var scanned = await OpenScannedPagesAsync([(bw, bh, src.Render(0, bw, bh, 0), 150d, 150d)]);
-                Check("scan pipeline never makes the file bigger", scanned.OriginalBytes.Length <= raw.Length, $"{raw.Length} → {scanned.OriginalBytes.Length}");
-                var text = scanned.Text(scanned.Pages[0]).Text;
-                int words = text.Split([' ', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries).Length;
-                Check("OCR recognizes scanned text", words > 20 && text.Contains("ipsum", StringComparison.OrdinalIgnoreCase), $"words={words} lang={OcrService.LanguageName(ocrEngine)}");
-                await Wait(800);
-                Shot("10-ocr");
-                // Dirty is cleared so that closing does not stop to ask about saving.
-                scanned.Dirty = false;
-                await CloseSessionAsync(scanned);
-                // Closing the scanned session changes the active one, so the main document is made
-                // active again.
-                Activate(s);
+                new TextBlock
+                {
+                    Text = "Beskriv vad du gjorde och vad som hände. Rapporten innehåller också version och systeminformation, men aldrig innehållet i dina dokument.",
+                    TextWrapping = TextWrapping.Wrap, Foreground = Ui.Res("Muted"),
+                    Margin = new Thickness(0, 0, 0, 10)
+                },
+                detail,
+                includeLog
             }
-        }
-        else log.Add("SKIP OCR (Windows OCR not available)");
-
-        // ------- Forms: fill in, save, reload -------
-        string formFixture = Path.Combine(Path.GetDirectoryName(fixture)!, "formular.pdf");
-        // The form step only runs when formular.pdf lies next to the fixture.
-        if (File.Exists(formFixture))
+        };
+        var choice = Dialog.Show(this, "Rapportera ett problem", panel,
+            new[] { new DialogButton<string>("Avbryt", "cancel"),
+                    new DialogButton<string>("Öppna loggmappen", "logs"),
+                    new DialogButton<string>("Kopiera rapporten", "copy", "primary") },
+            cancelValue: "cancel", width: 560, icon: "bug");
+        if (choice == "logs")
         {
-            await OpenPathsAsync([formFixture]);
-            await Wait(1200);
-            var f = S;
-            Check("form fields read", f.Fields.Count == 5, $"fields={f.Fields.Count}");
-            f.SetFieldValue("namn", "Åsa Öberg");
-            f.SetFieldValue("godkann", "Yes");
-            f.SetFieldValue("ort", "Malmö");
-            await Wait(600);
-            int fields = _viewer.FindVisualChildren<TextBox>().Count();
-            Check("form field editors shown", fields >= 2, $"textboxes={fields}");
-            Shot("11-form");
-            // The form is reloaded from built bytes so the value is read from the written file,
-            // not from memory.
-            using (var reloaded = DocumentSession.Open(f.BuildBytes(true), "f.pdf", null))
+            // The folder is created first so opening it works even before any log has been
+            // written.
+            Directory.CreateDirectory(ErrorReport.LogDir);
+            OpenExternally(ErrorReport.LogDir);
+        }
+        else if (choice == "copy")
+        {
+            // The clipboard can be held by another process, so a copy failure becomes an error
+            // toast instead of an exception.
+            try
             {
-                Check("form values saved", reloaded.Fields.First(x => x.Name == "namn").Value == "Åsa Öberg", "");
+                Clipboard.SetText(ErrorReport.BuildReport(detail.Text, includeLog.IsChecked == true));
+                _feedback.Toast("Rapporten är kopierad. Klistra in den i ett mejl eller meddelande.",
+                    ToastKind.Success, null, 7);
             }
-            f.Dirty = false; await CloseSessionAsync(f);
-            Activate(s);
+            catch (Exception ex) { _feedback.Toast("Kunde inte kopiera: " + ex.Message, ToastKind.Error); }
         }
-
-        // ------- Bookmarks -------
-        SetMode(Mode.View);
-        _sideTab[s] = "bookmarks";
-        RenderSidebar();
-        await Wait(600);
-        Check("bookmarks tab shown", SideContent.Content is ScrollViewer { Content: TreeView { Items.Count: > 0 } }, "");
-        Shot("12-bookmarks");
-        _sideTab[s] = "pages";
-        RenderSidebar();
-
-        // ------- Export as images -------
-        string expDir = Path.Combine(outDir, "export");
-        Directory.CreateDirectory(expDir);
-        int exported = await ExportImagesAsync(s.BuildBytes(true), expDir, "sida", 72, false);
-        Check("export pages as PNG", exported == s.Pages.Count && Directory.GetFiles(expDir, "*.png").Length == exported, "");
-
-        // ------- Compress: a scanned PDF must become much smaller -------
-        using (var src = PdfiumDocument.Open(File.ReadAllBytes(fixture), null))
-        {
-            var pg = src.GetGeometry(0, 0);
-            // 300 dpi gives a large uncompressed image, so Balanced compression must cut it by
-            // more than 10%.
-            int bw = (int)(pg.Width * 300 / 72.0), bh = (int)(pg.Height * 300 / 72.0);
-            var image = src.Render(0, bw, bh, 0);
-            var bytes = PdfEngine.ImagesToPdf([(bw, bh, image, 300d, 300d)]);
-            var compressed = Compressor.Compress(bytes, CompressOptions.Balanced, WpfImageCodec.Instance);
-            using var check = PdfiumDocument.Open(compressed.Bytes, null);
-            var pix = check.Render(0, 200, 280, 0);
-            // pix.Any(b => b < 100) requires some dark pixels, so a blank page after recompression
-            // fails.
-            Check("compress makes scanned PDF smaller and still renders",
-                compressed.ImagesRecompressed == 1 && compressed.Size < bytes.Length * 0.9 && pix.Any(b => b < 100), $"{bytes.Length} → {compressed.Size}");
-        }
-
-        // ------- Layout: two pages, single page, dark pages, full screen -------
-        SetPageLayout(PageLayout.Two);
-        await Wait(900);
-        Shot("13-two-pages");
-        Check("two pages side by side", _viewer.Layout == PageLayout.Two && _viewer.CurrentPage == 0, "");
-        SetPageLayout(PageLayout.Single);
-        await Wait(500);
-        _viewer.ScrollToPage(1);
-        await Wait(500);
-        Check("single page mode turns pages", _viewer.CurrentPage == 1, "");
-        _viewer.Options.DarkPages = true;
-        _viewer.Rerender();
-        await Wait(900);
-        Shot("14-single-dark-pages");
-        _viewer.Options.DarkPages = false;
-        _viewer.Rerender();
-
-        SetPageLayout(PageLayout.Continuous); _viewer.ScrollToPage(0);
-        SetFullscreen(true);
-        await Wait(500);
-        Check("full screen hides toolbars", ToolbarBorder.Visibility == Visibility.Collapsed && WindowStyle == WindowStyle.None, "");
-        SetFullscreen(false);
-        await Wait(500);
-        Check("full screen ends", ToolbarBorder.Visibility == Visibility.Visible && WindowStyle != WindowStyle.None, "");
-
-        var dark = new ResourceDictionary { Source = new Uri("pack://application:,,,/Themes/Dark.xaml") };
-        Check("dark theme loads", dark["Surface"] is SolidColorBrush b && b.Color.R < 60, "");
-
-        // ------- Dialogs open without error -------
-        var dialogShots = new List<string>();
-        // The hook screenshots every dialog that opens and closes it, and is cleared after the loop.
-        Dialog.Shown = d => ShotDialog(d, outDir, log, dialogShots);
-        SetMode(Mode.View);
-        foreach (var (title, open) in new (string Title, Action Open)[]
-        {
-            ("Inställningar", ShowSettings), ("Kortkommandon", ShowShortcuts), ("Om PdfStudio", ShowAbout),
-            ("Dokumentegenskaper", ShowProperties), ("Lösenordsskydd", ShowProtectionDialog),
-            ("Sidnummer", ShowHeaderFooterDialog), ("Vattenstämpel", ShowWatermarkDialog),
-            ("Maskera sidor", RedactPagesDialog), ("Maskeringslogg", ShowRedactionLog),
-            ("Signatur", CreateSignature), ("Komprimera", () => _ = CompressDialogAsync()), ("Exportera", () => _ = ExportDialogAsync()),
-            ("Rapportera problem", ShowReportProblem),
-        })
-        {
-            // The dialog may show later, so wait before counting.
-            int before = dialogShots.Count;
-            // Each dialog is checked on its own, so an exception from one does not stop the
-            // others.
-            try { open(); await Wait(300); Check("dialog opens: " + title, dialogShots.Count > before, ""); }
-            catch (Exception ex) { Check("dialog opens: " + title, false, ex.GetType().Name + ": " + ex.Message); }
-        }
-        Dialog.Shown = null;
-
-        // ------- Search panel -------
-        SetMode(Mode.View);
-        SetRightPanel("search");
-        _search.FocusInput("bistånd");
-        await Wait(1200);
-        Shot("09-search");
-
-      }
-      catch (Exception ex) { Check("self test completed", false, ex.ToString()); }
-
-        // ------- Closing must not lose work -------
-        try
-        {
-            // Forcing unsaved changes makes Close ask instead of closing; the window must stay
-            // visible with the close pending.
-            S.Dirty = true;
-            Close();
-            Check("close with unsaved changes is cancelled safely", IsVisible && _closePending, "");
-            // All sessions are marked clean afterwards so the window can close normally when the
-            // test ends.
-            foreach (var session in _sessions) session.Dirty = false;
-        }
-        catch (Exception ex) { Check("close with unsaved changes is cancelled safely", false, ex.Message); }
-
-        // App.UnhandledCount counts errors that escaped to the application level during the whole
-        // run.
-        Check("no unexpected errors during the test", App.UnhandledCount == 0, $"errors={App.UnhandledCount} {App.LastUnhandled}");
-
-        log.Add(failed == 0 ? "ALL PASSED" : $"{failed} FAILED");
-        await File.WriteAllLinesAsync(Path.Combine(outDir, "selftest.log"), log);
-        // Sessions are cleared again, since the close test may have failed before its own reset
-        // ran.
-        foreach (var session in _sessions) session.Dirty = false;
-        // The return value is the number of failed checks, so 0 means every check passed.
-        return failed;
-
-        #region local helpers
-        void Check(string name, bool ok, string detail) => MainWindow.Check(log, ref failed, name, ok, detail);
-
-        Task Wait(int ms) => SelfTestWait(ms);
-
-        void Shot(string name) => this.Shot(outDir, name);
-        #endregion
     }
 
     /// <summary>
-    /// Sizes below 1024 stay in bytes; 1536 gives "2 kB", and 1572864 gives "1.5 MB".
+    /// An assembly with no version is treated as 1.0.0, so comparisons and messages always have a
+    /// value.
     /// </summary>
-    internal static string FormatSize(long bytes) => bytes < 1024 ? $"{bytes} byte"
-        : bytes < 1024 * 1024 ? $"{bytes / 1024.0:0} kB" : $"{bytes / 1048576.0:0.0} MB";
+    private static Version CurrentVersion => typeof(MainWindow).Assembly.GetName().Version ?? new Version(1, 0, 0);
 
-    /// <summary>Returns the document bytes, asking first when redaction marks have not been applied.</summary>
-    private async Task<byte[]?> CurrentBytesAsync(DocumentSession s, string busy)
+    // Asks once a day, quietly, and says nothing unless something newer exists.
+    // Never runs during the self-test, and never without a manifest location.
+    internal async Task AutoCheckForUpdatesAsync()
     {
-        // Unapplied marks leave the content under them in the file, so the user must confirm
-        // before the bytes are returned; declining returns null.
-        if (s.RedactionCount > 0 && !Dialog.Confirm(this, "Ej verkställd maskering",
-            $"Dokumentet har {s.RedactionCount} maskeringsmarkeringar som inte har verkställts. Innehållet under dem följer med. Fortsätta ändå?",
-            "Fortsätt", "primary", "alert")) return null;
+        if (App.IsSelfTest || !Settings.AutoUpdateCheck) return;
+        if (Updates.ManifestUrl(Settings).Length == 0) return;
+        // Checks closer than 20 hours apart are skipped, rather than 24, so a start at roughly the
+        // same time each day still checks. The time is only recorded after a successful fetch, so
+        // failures are retried on the next start.
+        if ((DateTime.Now - Settings.LastUpdateCheck).TotalHours < 20) return;
+        // The delay keeps the network request out of the window's first seconds on screen.
+        await Task.Delay(TimeSpan.FromSeconds(8));
         try
         {
-            using var _ = _feedback.Busy(busy);
-            // A read-only session returns its original bytes unchanged instead of rebuilding them.
-            return await Task.Run(() => s.ReadOnly ? s.OriginalBytes : s.BuildBytes(true));
+            var info = await Updates.CheckAsync(Updates.ManifestUrl(Settings), CurrentVersion, Updates.FetchTextAsync);
+            // Written before the result is looked at, so "nothing new" also counts as a check for
+            // the day.
+            Settings.LastUpdateCheck = DateTime.Now;
+            Settings.Save();
+            // A version the user chose to skip stays silent here. The manual check below still
+            // shows it.
+            if (info is null || info.Version == Settings.SkippedVersion) return;
+            _feedback.Toast($"PdfStudio {info.Version} finns. Du har {CurrentVersion.ToString(3)}.",
+                ToastKind.Info, ("Visa", () => ShowUpdate(info)), 15);
         }
-        catch (Exception ex) { _feedback.Toast("Det gick inte: " + ex.Message, ToastKind.Error); return null; }
+        catch
+        {
+            // No connection is the common case, and it is nobody's problem.
+        }
     }
-    #endregion
+
+    internal async Task CheckForUpdatesAsync()
+    {
+        var url = Updates.ManifestUrl(Settings);
+        if (url.Length == 0)
+        {
+            Dialog.Info(this, "Uppdateringar",
+                "Du har PdfStudio " + CurrentVersion.ToString(3) + ".\n\nAutomatiska uppdateringar aktiveras när PdfStudio publiceras. Då söker programmet själv efter nya versioner en gång om dagen.",
+                "update");
+            return;
+        }
+        UpdateManifest? info;
+        try
+        {
+            // The busy indicator is disposed once the fetch completes or throws, before any dialog
+            // is shown.
+            using (_feedback.Busy("Söker efter uppdateringar…"))
+                info = await Updates.CheckAsync(url, CurrentVersion, Updates.FetchTextAsync);
+            Settings.LastUpdateCheck = DateTime.Now;
+            Settings.Save();
+        }
+        catch (Exception ex)
+        {
+            Dialog.Info(this, "Uppdateringar", "Det gick inte att söka efter uppdateringar. Kontrollera internetanslutningen och försök igen.\n\n" + ex.Message, "alert");
+            return;
+        }
+        if (info is null)
+            Dialog.Info(this, "Uppdateringar", "Du har den senaste versionen (" + CurrentVersion.ToString(3) + ").", "update");
+        else ShowUpdate(info);
+    }
+
+    private void ShowUpdate(UpdateManifest info)
+    {
+        var panel = new StackPanel();
+        panel.Children.Add(new TextBlock
+        {
+            Text = $"PdfStudio {info.Version} finns att hämta. Du har {CurrentVersion.ToString(3)}.",
+            TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10)
+        });
+        if (!string.IsNullOrWhiteSpace(info.Notes))
+        {
+            panel.Children.Add(Ui.Text("Nyheter", 12.5, FontWeights.SemiBold, Ui.Res("Muted")));
+            panel.Children.Add(new TextBlock
+            {
+                Text = info.Notes.Trim(), TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 4, 0, 10), LineHeight = 20
+            });
+        }
+        panel.Children.Add(new TextBlock
+        {
+            Text = "PdfStudio stängs under installationen och öppnas sedan igen med samma dokument.",
+            TextWrapping = TextWrapping.Wrap, Foreground = Ui.Res("Muted"), FontSize = 12.5
+        });
+        var choice = Dialog.Show(this, "Ny version", panel,
+            new[] { new DialogButton<string>("Hoppa över versionen", "skip"),
+                    new DialogButton<string>("Senare", "later"),
+                    new DialogButton<string>("Uppdatera nu", "install", "primary") },
+            cancelValue: "later", width: 500, icon: "update");
+        if (choice == "skip") { Settings.SkippedVersion = info.Version; Settings.Save(); return; }
+        // Fire and forget. InstallUpdateAsync reports its own failures in dialogs.
+        if (choice == "install") _ = InstallUpdateAsync(info);
+    }
+
+    private async Task InstallUpdateAsync(UpdateManifest info)
+    {
+        // Unsaved work is asked about first, so nothing is lost behind the
+        // installer's back.
+        foreach (var session in _sessions.ToList())
+            if (!await ConfirmCloseAsync(session)) return;
+
+        string file;
+        try
+        {
+            using var busy = _feedback.Busy("Hämtar uppdateringen…");
+            var progress = new Progress<double>(p => busy.Update($"Hämtar uppdateringen… {p:P0}", p));
+            var bytes = await Updates.DownloadAsync(info, progress, CancellationToken.None);
+            // A fresh temporary folder per download keeps an earlier installer file from being
+            // reused or overwritten.
+            var folder = Directory.CreateTempSubdirectory("pdfstudio-update-").FullName;
+            file = Path.Combine(folder, "PdfStudio-Setup-" + info.Version + ".exe");
+            await File.WriteAllBytesAsync(file, bytes);
+        }
+        catch (Exception ex)
+        {
+            Dialog.Info(this, "Uppdateringen misslyckades", ex.Message, "alert");
+            return;
+        }
+        // Remember what was open before this window goes away.
+        SaveSessionState();
+
+        // The helper waits for this process to exit before it starts the
+        // installer, so the installer never finds the app still running.
+        var relaunch = $"Wait-Process -Id {Environment.ProcessId} -Timeout 60 -ErrorAction SilentlyContinue; " +
+                       "Start-Process -FilePath $env:PDFSTUDIO_SETUP -ArgumentList '/SILENT','/NORESTART','/UPDATE'";
+        try
+        {
+            Process.Start(new ProcessStartInfo("powershell.exe")
+            {
+                ArgumentList =
+                {
+                    "-NoProfile", "-ExecutionPolicy", "Bypass",
+                    "-WindowStyle", "Hidden", "-Command", relaunch
+                },
+                Environment = { ["PDFSTUDIO_SETUP"] = file },
+                CreateNoWindow = true, UseShellExecute = false
+            });
+        }
+        catch (Exception ex)
+        {
+            // The downloaded file is kept and its path shown, so the user can run it by hand.
+            Dialog.Info(this, "Uppdateringen misslyckades", "Installationsprogrammet kunde inte startas: " + ex.Message + "\n\nDu kan köra det själv: " + file, "alert");
+            return;
+        }
+        // Dirty flags are cleared only after the helper has started, because every session was
+        // already confirmed above. Without this, Quit would raise the unsaved-work question a
+        // second time.
+        foreach (var s in _sessions) s.Dirty = false;
+        App.Current.Quit();
+    }
+
+    Mode CurrentMode => S is not null && _modes.TryGetValue(S, out var m) ? m : Mode.View;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        _feedback = new Feedback(Root);
+        _viewer = new PdfViewer();
+        _thumbs = new PageGrid(150);
+        _organizerWidth = Settings.OrganizerThumbWidth;
+        _organizer = new PageGrid(_organizerWidth) { ActivateOnDoubleClick = true };
+        _home = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Background = Ui.Res("Bg") };
+
+        _comments = new CommentsPanel(_viewer);
+        _search = new SearchPanel(_viewer, () => SetRightPanel("none"));
+        _redact = new RedactPanel(_viewer, () => NullIfEmpty(Settings.AuthorName),
+            () => _ = ApplyRedactionsAsync(), () => SetRightPanel("none"));
+        _viewer.Author = () => NullIfEmpty(Settings.AuthorName);
+        _viewer.PageChanged += OnPageChanged;
+        _viewer.ZoomChanged += () => { UpdateZoomText(); RenderStatus(); };
+        _viewer.ToolChanged += RenderSubBar;
+        _viewer.SignaturePlaced += () => _feedback.Toast("Signaturen är placerad. Dra för att flytta den, dra i ett hörn för att ändra storleken.",
+            ToastKind.Success, null, 6);
+        _viewer.AnnotSelectionChanged += () => _comments.Refresh();
+        // The highlight colour is replaced only when the setting parses. RedactFill, by contrast,
+        // becomes null on bad input.
+        if (TryParseColor(Settings.HighlightColor) is { } c) _viewer.Options.Colors[Tool.Highlight] = c;
+        _viewer.Options.RedactFill = TryParseColor(Settings.RedactFill);
+        _viewer.Options.RedactLabel = NullIfEmpty(Settings.RedactLabel);
+        _viewer.Options.RedactPreview = Settings.RedactPreview;
+        _viewer.Options.DarkPages = Settings.DarkPages;
+        // Options and layout are set from settings before the viewer is added to the content host.
+        _viewer.SetLayout(ParseLayout(Settings.PageLayout));
+        // "100" is the viewer's own starting zoom; the fit modes apply once a document is laid out.
+        if (Settings.DefaultZoom is "fit-width" or "fit-page") _viewer.SetZoomMode(Settings.DefaultZoom == "fit-page" ? ZoomMode.FitPage : ZoomMode.FitWidth);
+        _viewer.RedactAllRequested += text =>
+        {
+            if (S is null) return;
+            var n = S.MarkAllOccurrences(text, _viewer.Options.RedactFill, _viewer.Options.RedactLabel, NullIfEmpty(Settings.AuthorName));
+            _viewer.ClearTextSelection();
+            _feedback.Toast(n > 0
+                ? $"{n} förekomster av ”{text}” markerades för maskering."
+                : "Inga förekomster hittades.", n > 0 ? ToastKind.Success : ToastKind.Info);
+        };
+
+        _thumbs.Activated += i => _viewer.ScrollToPage(i);
+        _thumbs.ContextRequested += (i, _) => ShowPageMenu(i);
+        _thumbs.FilesDropped += (files, idx) => _ = InsertFilesAsync(files, idx);
+        _organizer.Activated += i =>
+        {
+            SetMode(Mode.View);
+            // Scrolling is deferred to Background priority so it runs after the mode switch has
+            // laid out the viewer. Scrolling right away would target a viewer that is not yet
+            // shown.
+            Dispatcher.BeginInvoke(() => _viewer.ScrollToPage(i), DispatcherPriority.Background);
+        };
+        _organizer.ContextRequested += (i, _) => ShowPageMenu(i);
+        _organizer.FilesDropped += (files, idx) => _ = InsertFilesAsync(files, idx);
+
+        var org = new DockPanel { Background = Ui.Res("CanvasBg") };
+        var infoBar = new StackPanel
+            { Orientation = Orientation.Horizontal, Margin = new Thickness(28, 14, 0, 0) };
+        infoBar.Children.Add(Get("info", 16, Ui.Res("Muted")));
+        infoBar.Children.Add(Ui.Text("  Dra sidorna för att ändra ordning. Markera flera med Ctrl eller Skift. Släpp filer här för att infoga dem.",
+            12.5, foreground: Ui.Res("Muted")));
+        DockPanel.SetDock(infoBar, Dock.Top);
+        org.Children.Add(infoBar);
+        org.Children.Add(_organizer);
+
+        // All three views live in the same host. Which one is visible is decided elsewhere by
+        // mode.
+        ContentHost.Children.Add(_viewer);
+        ContentHost.Children.Add(org);
+        ContentHost.Children.Add(_home);
+        _organizerHost = org;
+
+        BuildFileTools();
+        BuildModeBar();
+        BuildRightTools();
+
+        // Bounds are applied in the constructor, before the window is shown, so
+        // WindowStartupLocation still takes effect.
+        RestoreWindowBounds();
+
+        Drop += OnFileDrop;
+        DragOver += OnFileDragOver;
+        PreviewKeyDown += OnKey;
+        Loaded += (_, _) => _ = AutoCheckForUpdatesAsync();
+        // Releasing Space or losing focus always ends the temporary hand tool, so it cannot stay
+        // stuck when the key-up never reaches the window.
+        PreviewKeyUp += (_, e) => { if (e.Key == Key.Space) _viewer.SetTempHand(false); };
+        Deactivated += (_, _) => _viewer.SetTempHand(false);
+        Closing += OnClosing;
+        Loaded += (_, _) =>
+        {
+            if (OperatingSystem.IsWindows() && Settings.ShowDefaultAppBanner)
+            {
+                _defaultState = DefaultApp.GetState();
+                // The home screen is rebuilt only when no document is open, so it can show the
+                // default-app state just read.
+                if (_active is null) BuildHome();
+            }
+        };
+        RenderAll();
+    }
+
+    /// <summary>
+    /// Whitespace-only input becomes null, and other input is trimmed.
+    /// </summary>
+    private static string? NullIfEmpty(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+
+    private static Rgb? TryParseColor(string? hex)
+    { try { return !string.IsNullOrEmpty(hex) ? Rgb.FromHex(hex) : null; } catch { return null; } }
+
+    // The window reopens where it was, but never off-screen. If the remembered
+    // position is gone (monitor unplugged), fall back to centring.
+    private void RestoreWindowBounds()
+    {
+        var s = Settings;
+        // Stored sizes smaller than the minimum, including zero from empty settings, are raised to
+        // MinWidth and MinHeight.
+        Width = Math.Max(MinWidth, s.WindowWidth);
+        Height = Math.Max(MinHeight, s.WindowHeight);
+        // Right and bottom limits sit 100 pixels inside the virtual screen edge, so some of the
+        // window stays reachable. The left and top checks allow 50 and 20 pixels outside the edge.
+        // For a single 1920-wide monitor at 0, a left edge between -50 and 1820 is accepted.
+        double vw = SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - 100;
+        double vh = SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight - 100;
+        // NaN marks a position that was never stored; either coordinate missing falls back to
+        // centring.
+        if (!double.IsNaN(s.WindowLeft) && !double.IsNaN(s.WindowTop)
+            && s.WindowLeft > SystemParameters.VirtualScreenLeft - 50 && s.WindowLeft < vw
+            && s.WindowTop > SystemParameters.VirtualScreenTop - 20 && s.WindowTop < vh)
+        {
+            WindowStartupLocation = WindowStartupLocation.Manual;
+            Left = s.WindowLeft; Top = s.WindowTop;
+        }
+        else WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        if (s.WindowMaximized) WindowState = WindowState.Maximized;
+    }
+
+    private void SaveBounds()
+    {
+        var s = Settings;
+        s.WindowMaximized = WindowState == WindowState.Maximized;
+        // When maximized or minimized, the current Left/Top/Width/Height describe that state, so
+        // RestoreBounds is saved instead. The window then comes back to its normal size and also
+        // reopens maximized.
+        var rect = WindowState == WindowState.Normal ? new Rect(Left, Top, Width, Height) : RestoreBounds;
+        s.WindowLeft = rect.Left; s.WindowTop = rect.Top; s.WindowWidth = rect.Width; s.WindowHeight = rect.Height;
+        s.Save();
+    }
+
+    private void OnClosing(object? sender, CancelEventArgs e)
+    {
+        SaveBounds();
+        // A close with nothing unsaved, or one already confirmed, goes through at once. Otherwise
+        // the close is cancelled and the questions are asked asynchronously, since Closing cannot
+        // await.
+        if (_closeConfirmed || _sessions.All(x => !x.Dirty)) { SaveSessionState(); return; }
+        e.Cancel = true;
+        // A second close request while the questions are still open is swallowed, so two sets of
+        // dialogs never stack up.
+        if (_closePending) return;
+        _closePending = true;
+        Dispatcher.BeginInvoke(async () =>
+        {
+            try
+            {
+                foreach (var s in _sessions.ToList())
+                    if (!await ConfirmCloseAsync(s)) return;
+                // The flag makes the next Closing pass straight through; without it, Close would
+                // cancel itself again and loop.
+                _closeConfirmed = true;
+                Close();
+            }
+            finally { _closePending = false; }
+        });
+    }
+
+    private void BuildFileTools()
+    {
+        FileTools.Children.Clear();
+        // The session is read once, so all enabled states in this pass agree. The click handlers
+        // read S again when they run.
+        var s = S;
+        FileTools.Children.Add(Ui.Tool("open", "Öppna", "Öppna PDF eller dokument (Ctrl+O)", () => _ = OpenDialogAsync(), true));
+        FileTools.Children.Add(Ui.Tool("save", "Spara", "Spara (Ctrl+S)", () => _ = SaveAsync(false), s is not null));
+        FileTools.Children.Add(Ui.Tool("print", null, "Skriv ut (Ctrl+P)", () => _ = PrintAsync(), s is not null));
+        FileTools.Children.Add(Ui.Tool("mail", null, "Skicka med e-post", () => _ = EmailAsync(), s is not null));
+        FileTools.Children.Add(Ui.Separator());
+        FileTools.Children.Add(Ui.Tool("undo", null, "Ångra (Ctrl+Z)", () => S?.Undo(), s?.CanUndo ?? false));
+        FileTools.Children.Add(Ui.Tool("redo", null, "Gör om (Ctrl+Y)", () => S?.Redo(), s?.CanRedo ?? false));
+    }
+
+    private void BuildModeBar()
+    {
+        ModeBar.Children.Clear();
+        foreach (var (m, label, icon) in new[]
+        {
+            (Mode.View, "Visa", "cursor"),
+            (Mode.Comment, "Kommentera", "highlight"),
+            (Mode.Redact, "Maskera", "redact"),
+            (Mode.Pages, "Sidor", "fitPage")
+        })
+        {
+            var content = new StackPanel { Orientation = Orientation.Horizontal };
+            content.Children.Add(Get(icon, 16));
+            content.Children.Add(new TextBlock { Text = label, Margin = new Thickness(7, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
+            var btn = new RadioButton
+            {
+                Style = Ui.Style("SegButton"), Content = content, GroupName = "mode",
+                IsChecked = S is not null && CurrentMode == m, IsEnabled = S is not null
+            };
+            // Redact mode is shown in the danger colour while it is active.
+            if (m == Mode.Redact && CurrentMode == Mode.Redact) btn.Foreground = Ui.Res("Danger");
+            btn.Click += (_, _) => SetMode(m);
+            ModeBar.Children.Add(btn);
+        }
+    }
+
+    private void BuildRightTools()
+    {
+        RightTools.Children.Clear();
+        RightTools.Children.Add(Ui.Toggle("search", null, "Sök (Ctrl+F)", _right == "search", ToggleSearch, S is not null));
+        RightTools.Children.Add(Ui.Tool("fileWord", "Skapa PDF", "Skapa PDF från Word, ODT, Excel, bilder m.m.",
+            () => _ = CreatePdfDialogAsync(), true));
+        // The empty action is a placeholder; the real handler needs the button itself to place the
+        // menu.
+        var more = Ui.Tool("more", null, "Fler kommandon", () => { });
+        more.Click += (_, _) => ShowMoreMenu(more);
+        RightTools.Children.Add(more);
+    }
 }

@@ -770,7 +770,7 @@ public sealed class PdfViewer : ScrollViewer
                         // Head in PDF space (so it has the same shape everywhere), drawn
                         // as a filled triangle rather than two squashed pen strokes.
                         var hp = AnnotationWriter.ArrowHead(p0[0], p0[1], p0[2], p0[3], a.Width)
-                            .Select(p => v.ToView(p.Item1, p.Item2)).ToArray();
+                            .Select(p => v.ToView(p.X, p.Y)).ToArray();
                         // With an arrow head, the shaft ends at the midpoint of the head's second
                         // and third points rather than at the end point.
                         p2 = new Point((hp[1].X + hp[2].X) / 2, (hp[1].Y + hp[2].Y) / 2);
@@ -905,20 +905,20 @@ public sealed class PdfViewer : ScrollViewer
         if (d.HasWatermark)
         {
             var text = d.WatermarkText.Trim();
-            double diag = Math.Atan2(h, w);
-            double basew = Helvetica.BoldWidth(text, 1);
+            double angle = Math.Atan2(h, w);
+            double unit = Helvetica.BoldWidth(text, 1);
             // The watermark is sized so its text spans at most 75 % of the page diagonal, never
             // above the configured size. A 595×842 page has a diagonal of about 1031 pt, so the
             // text may be at most about 773 pt wide. A zero measured width keeps the configured
             // size.
-            double fs = Math.Min(d.WatermarkSize, basew > 0 ? Math.Sqrt(w * w + h * h) * 0.75 / basew : d.WatermarkSize);
+            double fs = Math.Min(d.WatermarkSize, unit > 0 ? Math.Sqrt(w * w + h * h) * 0.75 / unit : d.WatermarkSize);
             var tb = new TextBlock { Text = text, FontFamily = new System.Windows.Media.FontFamily("Arial"), FontWeight = FontWeights.Bold,
                 FontSize = Math.Max(1, fs * K), Foreground = Ui.Brush(d.WatermarkColor, d.WatermarkOpacity) };
             tb.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             tb.RenderTransformOrigin = new Point(0.5, 0.5);
             // The text runs along the page diagonal from bottom-left to top-right. Negative
             // because WPF angles turn clockwise.
-            tb.RenderTransform = new RotateTransform(-diag / Math.PI * 180);
+            tb.RenderTransform = new RotateTransform(-angle / Math.PI * 180);
             Canvas.SetLeft(tb, w * K / 2 - tb.DesiredSize.Width / 2);
             Canvas.SetTop(tb, h * K / 2 - tb.DesiredSize.Height / 2);
             v.AnnotLayer.Children.Add(tb);

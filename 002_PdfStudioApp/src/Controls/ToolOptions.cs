@@ -31,7 +31,7 @@ public sealed class ToolOptions
     /// <summary>
     /// Starts with the first preset's text, so Stamps.Presets must hold at least one entry.
     /// </summary>
-    public string StampText { get; set; } = Stamps.Presets[0].Item1;
+    public string StampText { get; set; } = Stamps.Presets[0].Title;
     public Rgb StampColor { get; set; } = new(0.08, 0.55, 0.25);
     public bool StampAddDate { get; set; } = true;
     /// <summary>

@@ -208,9 +208,9 @@ public partial class MainWindow : Window
             // Going through Normal first makes the restored style and size apply before the
             // original state returns.
             WindowState = WindowState.Normal;
-            WindowStyle = b.Item2;
-            ResizeMode = b.Item3;
-            WindowState = b.Item1;
+            WindowStyle = b.Style;
+            ResizeMode = b.Resize;
+            WindowState = b.State;
         }
         var v = on ? Visibility.Collapsed : Visibility.Visible;
         ToolbarBorder.Visibility = v;

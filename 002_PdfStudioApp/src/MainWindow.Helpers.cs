@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         };
     }
 
-    private void Viewer_for_organizer_FitPage() { _viewer.SetZoomMode(ZoomMode.FitPage); RenderSubBar(); }
+    private void Viewer_FitPage() { _viewer.SetZoomMode(ZoomMode.FitPage); RenderSubBar(); }
 
     private void Viewer_FitWidth() { _viewer.SetZoomMode(ZoomMode.FitWidth); RenderSubBar(); }
 

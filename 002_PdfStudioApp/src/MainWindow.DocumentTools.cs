@@ -200,7 +200,7 @@ public partial class MainWindow : Window
 		// The page size is taken from the first page only. It is left empty when the document has
 		// no pages or the geometry is unavailable, and empty values are shown as "–".
 		string? geom = s.Pages.Count > 0 ? s.Geometry(s.Pages[0]) is { } g ? $"{Mm(g.Width)} × {Mm(g.Height)} mm" : null : null;
-		var rows = new (string, string?)[]
+		var rows = new (string Label, string? Value)[]
 		{
 			("Fil", s.FilePath ?? s.Name), ("Sidor", s.Pages.Count.ToString()), ("Sidstorlek", geom),
 			("Titel", src.GetMeta("Title")), ("Författare", src.GetMeta("Author")), ("Skapat med", src.GetMeta("Creator")),
@@ -212,8 +212,8 @@ public partial class MainWindow : Window
 		for (int i = 0; i < rows.Length; i++)
 		{
 			grid.RowDefinitions.Add(new RowDefinition());
-			var key = Ui.Text(rows[i].Item1, 13, null, Ui.Res("Muted"));
-			var value = new TextBlock { Text = string.IsNullOrEmpty(rows[i].Item2) ? "–" : rows[i].Item2, TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 5, 0, 5) };
+			var key = Ui.Text(rows[i].Label, 13, null, Ui.Res("Muted"));
+			var value = new TextBlock { Text = string.IsNullOrEmpty(rows[i].Value) ? "–" : rows[i].Value, TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 5, 0, 5) };
 			Grid.SetRow(key, i); Grid.SetRow(value, i); Grid.SetColumn(value, 1);
 			grid.Children.Add(key); grid.Children.Add(value);
 		}
@@ -237,7 +237,7 @@ public partial class MainWindow : Window
 
 	private void ShowShortcuts()
 	{
-		var rows = new (string, string)[]
+		var rows = new (string Keys, string Action)[]
 		{
 			("Ctrl+O", "Öppna"), ("Ctrl+S", "Spara"), ("Ctrl+Skift+S", "Spara som"), ("Ctrl+P", "Skriv ut"),
 			("Ctrl+W", "Stäng dokument"), ("Ctrl+Tab", "Nästa flik"), ("Ctrl+F", "Sök"), ("Ctrl+Z / Ctrl+Y", "Ångra / Gör om"),
@@ -255,9 +255,9 @@ public partial class MainWindow : Window
 			{
 				Background = Ui.Res("Subtle"), BorderBrush = Ui.Res("BorderStrong"), BorderThickness = new System.Windows.Thickness(1, 1, 1, 2),
 				CornerRadius = new System.Windows.CornerRadius(5), Padding = new System.Windows.Thickness(6, 1, 6, 1), Margin = new System.Windows.Thickness(0, 3, 0, 3),
-				HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Child = Ui.Text(rows[i].Item1, 12),
+				HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Child = Ui.Text(rows[i].Keys, 12),
 			};
-			var text = Ui.Text(rows[i].Item2, 13);
+			var text = Ui.Text(rows[i].Action, 13);
 			Grid.SetRow(key, i); Grid.SetRow(text, i); Grid.SetColumn(text, 1);
 			grid.Children.Add(key); grid.Children.Add(text);
 		}

@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         right.Add(zoomBtn);
         right.Add(Ui.Tool("plus", null, "Zooma in (Ctrl +)", () => _viewer.ZoomStep(true), true));
         right.Add(Ui.Toggle("fitWidth", null, "Anpassa till bredd (Ctrl+0)", _viewer.ZoomMode == ZoomMode.FitWidth, Viewer_FitWidth, true));
-        right.Add(Ui.Toggle("fitPage", null, "Anpassa till sida", _viewer.ZoomMode == ZoomMode.FitPage, Viewer_for_organizer_FitPage, true));
+        right.Add(Ui.Toggle("fitPage", null, "Anpassa till sida", _viewer.ZoomMode == ZoomMode.FitPage, Viewer_FitPage, true));
     }
 
     private void AddRedactStyle(System.Windows.Controls.UIElementCollection left)

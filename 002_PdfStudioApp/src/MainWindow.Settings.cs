@@ -16,18 +16,18 @@ public partial class MainWindow
         // Picks the item whose Tag equals the stored value; an unknown or null value falls back to
         // the first item, so every combo always has a selection and the casts after the dialog do
         // not meet null.
-        static void Select(ComboBox y, string cb) => y.SelectedItem = y.Items.OfType<ComboBoxItem>().FirstOrDefault(ms => (string)ms.Tag == cb) ?? y.Items[0];
+        static void Select(ComboBox combo, string tag) => combo.SelectedItem = combo.Items.OfType<ComboBoxItem>().FirstOrDefault(item => (string)item.Tag == tag) ?? combo.Items[0];
         // Builds a three-column row: label, a fixed 16 px gap, and the control in a slightly wider
         // column (1 to 1.1 star).
         static UIElement Row(string label, UIElement control)
         {
-            var oo = new Grid { Margin = new Thickness(0, 0, 0, 12) };
-            oo.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            oo.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
-            oo.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.1, GridUnitType.Star) });
-            var ok = Ui.Text(label, 13); ok.TextWrapping = TextWrapping.Wrap;
-            Grid.SetColumn(control, 2); oo.Children.Add(ok); oo.Children.Add(control);
-            return oo;
+            var grid = new Grid { Margin = new Thickness(0, 0, 0, 12) };
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.1, GridUnitType.Star) });
+            var text = Ui.Text(label, 13); text.TextWrapping = TextWrapping.Wrap;
+            Grid.SetColumn(control, 2); grid.Children.Add(text); grid.Children.Add(control);
+            return grid;
         }
         var s = Settings;
         var name = new TextBox { Text = s.AuthorName };
@@ -43,12 +43,12 @@ public partial class MainWindow
         var pdfa = new CheckBox { Content = "Skapa PDF/A (arkivformat för långtidslagring, t.ex. diarieföring)", IsChecked = s.CreatePdfA, Margin = new Thickness(0, 4, 0, 0), ToolTip = "Typsnitt bäddas in och filen följer ISO 19005. Gäller Word-dokument och LibreOffice." };
 
         // Vilka Office-program som finns på den här datorn.
-        var conv_info = Converter.GetInfo(true);
+        var info = Converter.GetInfo(true);
         var instRow = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
         instRow.Children.Add(Ui.Text("Tillgängligt på datorn: ", 12, default, Ui.Res("Muted")));
         // LibreOffice counts as available when a value for it is present, while the Office
         // programs are plain flags.
-        foreach (var (have, label) in new[] { (conv_info.Word, "Word"), (conv_info.Excel, "Excel"), (conv_info.PowerPoint, "PowerPoint"), (conv_info.LibreOffice != null, "LibreOffice") })
+        foreach (var (have, label) in new[] { (info.Word, "Word"), (info.Excel, "Excel"), (info.PowerPoint, "PowerPoint"), (info.LibreOffice != null, "LibreOffice") })
         {
             instRow.Children.Add(new Border { Background = Ui.Res(have ? "SuccessSoft" : "Active"), CornerRadius = new CornerRadius(9), Padding = new Thickness(8, 1, 8, 1), Margin = new Thickness(0, 0, 6, 4),
                 Child = Ui.Text((have ? "✓ " : "✕ ") + label, 11.5, foreground: Ui.Res(have ? "Success" : "Faint")) });
