@@ -385,7 +385,7 @@ public partial class MainWindow : Window
                 // inside the printable area, keeping its aspect ratio. Example: a 595×842 pt page
                 // is about 793×1123 units; on a 768×1056 area the scale is min(0.968, 0.940) =
                 // 0.940.
-                double scale = Math.Min(pw / (pageW * 96d / 72d), ph / (pageH * 96d / 72d));
+                double scale = Math.Min(pw / (pageW * PdfViewer.PtToDip), ph / (pageH * PdfViewer.PtToDip));
                 // Renders at up to 200 dpi but caps the bitmap near 30 million pixels, so very
                 // large pages drop resolution instead of exhausting memory. A 595×842 page gets
                 // 200/72 ≈ 2.78, giving a 1652×2338 bitmap.

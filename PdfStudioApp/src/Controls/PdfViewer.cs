@@ -507,11 +507,11 @@ public sealed class PdfViewer : ScrollViewer
         UpdateCursor();
     }
 
-    private Tool Effective => _tempHand ? Tool.Hand : Tool;
+    private Tool EffectiveTool => _tempHand ? Tool.Hand : Tool;
 
     private void UpdateCursor()
     {
-        var t = Effective;
+        var t = EffectiveTool;
         var c = t switch
         {
             Tool.Hand => Cursors.Hand,
@@ -724,12 +724,12 @@ public sealed class PdfViewer : ScrollViewer
                 {
                     // The label goes in the largest quad of a multi-quad redaction.
                     var r = a.Quads.Select(q => v.ToViewRect(q.Bounds)).OrderByDescending(x => x.Width * x.Height).First();
-                    var text = Redaction.TextColorFor(fill);
-                    var lbl = new TextBlock { Text = a.OverlayText, Foreground = Ui.Brush(text),
+                    var textColor = Redaction.TextColorFor(fill);
+                    var lbl = new TextBlock { Text = a.OverlayText, Foreground = Ui.Brush(textColor),
                         FontFamily = new System.Windows.Media.FontFamily("Arial"),
-                        FontSize = Math.Max(4, Math.Min(r.Height * 0.62, TwoPageGap * v.K)), TextAlignment = TextAlignment.Center,
+                        FontSize = Math.Max(4, Math.Min(r.Height * 0.62, 14 * v.K)), TextAlignment = TextAlignment.Center,
                         TextTrimming = TextTrimming.CharacterEllipsis, Width = r.Width, Height = r.Height,
-                        Padding = new Thickness(0, Math.Max(0, (r.Height - Math.Min(r.Height * 0.62, TwoPageGap * v.K) * 1.15) / 2), 0, 0) };
+                        Padding = new Thickness(0, Math.Max(0, (r.Height - Math.Min(r.Height * 0.62, 14 * v.K) * 1.15) / 2), 0, 0) };
                     Canvas.SetLeft(lbl, r.Left); Canvas.SetTop(lbl, r.Top);
                     yield return lbl;
                 }
@@ -1088,7 +1088,7 @@ public sealed class PdfViewer : ScrollViewer
         if (_editor != null) { CommitEditor(); e.Handled = true; return; }
         if (_notePopup != null) { ClosePopups(); e.Handled = true; return; }
 
-        var tool = Effective;
+        var tool = EffectiveTool;
         if (tool == Tool.Hand) { StartPan(e); return; }
 
         // Moving/resizing an existing annotation (works under Select; redactions can
@@ -1429,11 +1429,11 @@ public sealed class PdfViewer : ScrollViewer
                 {
                     var (sx, sy) = v.ToPdf(_dragStart);
                     var (ex, ey) = v.ToPdf(p);
-                    var ln = Effective;
-                    var a = NewAnnot(v, AnnotType.Line, Options.Colors[ln == Tool.Arrow ? Tool.Arrow : Tool.Line]);
+                    var lineTool = EffectiveTool;
+                    var a = NewAnnot(v, AnnotType.Line, Options.Colors[lineTool == Tool.Arrow ? Tool.Arrow : Tool.Line]);
                     // Coordinates are rounded to 0.01 pt to keep stored paths compact.
                     a.Paths = new List<double[]> { new[] { Math.Round(sx, 2), Math.Round(sy, 2), Math.Round(ex, 2), Math.Round(ey, 2) } };
-                    a.Arrow = ln == Tool.Arrow;
+                    a.Arrow = lineTool == Tool.Arrow;
                     a.Width = Options.RectWidth;
                     _s.Commit(ChangeKind.Annots, () => _s.Annots.Add(a));
                 }
@@ -1485,7 +1485,7 @@ public sealed class PdfViewer : ScrollViewer
     private void FinishArea(PageView v, Rect r)
     {
         var s = _s!;
-        var tool = Effective;
+        var tool = EffectiveTool;
 
         if (tool == Tool.FreeText)
         {
